@@ -1,0 +1,123 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+namespace netidconnectionbridge
+{
+    internal class ServerCryptography
+    {
+        public ServerCryptography()
+        {
+        }
+        public static Byte[] EncryptRSA(byte [] toencrypt,String key)
+        {
+            Byte[] cipher=null;
+            RSACryptoServiceProvider rsa=new RSACryptoServiceProvider();
+            rsa.FromXmlString(key);
+            try
+            {
+                cipher=rsa.Encrypt(toencrypt,false);
+                return cipher;
+            }
+            catch (Exception e)
+            {
+            }
+            return null;
+            }
+        public static Byte[] DecryptRSA(byte [] todecrypt,String key)
+        {
+            Byte[] cipher=null;
+            RSACryptoServiceProvider rsa=new RSACryptoServiceProvider();
+            rsa.FromXmlString(key);
+            try
+            {
+                cipher=rsa.Decrypt(todecrypt,false);
+                return cipher;
+            }
+            catch (Exception e)
+            {
+            }
+            return null;
+        }
+
+        public static byte[] EncryptRijandel(byte[] key, byte[] toencrypt, int keylength)
+        {
+            Byte[] cipher = null;
+            Byte[] Rijkey = null;
+            Byte[] Rijiv = null;
+            //set rijandels key and iv, iv is last half of the given key
+            Rijkey = new byte[key.Length/2];
+            Rijiv = new byte[key.Length/2];
+            for (int i = 0; i < key.Length / 2;i++ )
+            {
+                Rijkey[i] = key[i];
+            }
+            for (int i = key.Length / 2; i< key.Length; i++)
+            {
+                Rijiv[i - (key.Length / 2)] = key[i];
+            }
+            RijndaelManaged aesAlg = new RijndaelManaged();
+            aesAlg.BlockSize = keylength;
+            aesAlg.KeySize = keylength;
+            aesAlg.Key = Rijkey;
+            aesAlg.IV =Rijiv;
+            ICryptoTransform encryptor = aesAlg.CreateEncryptor(Rijkey, Rijiv);
+            MemoryStream msEncrypt = new MemoryStream();
+            CryptoStream csEncrypt = new CryptoStream( msEncrypt,encryptor,CryptoStreamMode.Write);
+            csEncrypt.Write(toencrypt, 0, toencrypt.Length);
+            csEncrypt.FlushFinalBlock();
+            cipher = msEncrypt.ToArray();
+            return cipher;
+        }
+        public static byte[] DecryptRijandel(byte[] key, byte[] todecrypt, int keylength)
+        {
+            Byte[] cipher = null;
+            Byte[] Rijkey = null;
+            Byte[] Rijiv = null;
+            //set rijandels key and iv, iv is last half of the given key
+            Rijkey = new byte[key.Length / 2];
+            Rijiv = new byte[key.Length / 2];
+            for (int i = 0; i < key.Length / 2; i++)
+            {
+                Rijkey[i] = key[i];
+            }
+            for (int i = key.Length / 2; i < key.Length; i++)
+            {
+                Rijiv[i - (key.Length / 2)] = key[i];
+            }
+            RijndaelManaged aesAlg = new RijndaelManaged();
+            aesAlg.BlockSize = keylength;
+            aesAlg.KeySize = keylength;
+            aesAlg.Key = Rijkey;
+            aesAlg.IV = Rijiv;
+            ICryptoTransform encryptor = aesAlg.CreateDecryptor(Rijkey, Rijiv);
+            MemoryStream msEncrypt = new MemoryStream(todecrypt);
+            CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Read);
+            cipher = new byte[todecrypt.Length];
+            csEncrypt.Read(cipher, 0, cipher.Length);
+            return cipher;
+        }
+        public static byte[] SignDataSHA512RSA(string key, byte[] data)
+        {
+            //calculate hash of data
+            SHA1Managed sha1Hash = new SHA1Managed();
+            byte[] hashvalue;
+            hashvalue=sha1Hash.ComputeHash(data);
+            //sign hash
+            RSACryptoServiceProvider hashsign = new RSACryptoServiceProvider();
+            hashsign.FromXmlString(key);
+            return hashsign.SignHash(hashvalue, CryptoConfig.MapNameToOID("SHA1"));
+        }
+        public static bool VerifySignedDataSHA512RSA(string key, byte[] data, byte[] hash)
+        {
+            //calculate hash of data
+            SHA1Managed sha1Hash = new SHA1Managed();
+            byte[] hashvalue;
+            hashvalue = sha1Hash.ComputeHash(data);
+            //verify hash
+            RSACryptoServiceProvider hashsign = new RSACryptoServiceProvider();
+            hashsign.FromXmlString(key);
+            return hashsign.VerifyHash(hashvalue, CryptoConfig.MapNameToOID("SHA1"), hash);
+        }
+    }
+}
