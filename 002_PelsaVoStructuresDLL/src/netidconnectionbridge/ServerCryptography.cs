@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 namespace netidconnectionbridge
 {
-    internal class ServerCryptography
+    public class ServerCryptography
     {
         public ServerCryptography()
         {

@@ -6,6 +6,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
 using PelsaVoStructuresDLL;
+using netidconnectionbridge;
 namespace netidtoolbandie
 {
 	/// <summary>
