@@ -11,12 +11,8 @@ using System.Threading;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Net.Configuration;
-using PelsaVo.approving;
-using PelsaVo.internalsoft;
 using PelsaVo.identity;
 using PelsaVo.Configuration;
-using PelsaVo.skinui;
-using PelsaVo.backup;
 using PelsaVo.Globalization;
 using PelsaVo.messenger;
 

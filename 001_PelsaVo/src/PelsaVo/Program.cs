@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Threading;
-using MagicLibrary;
 using System.Resources;
 using System.Globalization;
 

@@ -3,18 +3,14 @@ using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
 using System.Collections;
-using PelsaVo.interfaces;
 using System.Security.Cryptography;
 using PelsaVo;
 using PelsaVo.identity;
 using System.IO;
-using PelsaVo.crypto;
 using PelsaVo.listener;
 using System.Threading;
 using PelsaVo.Globalization;
-using PelsaVo.Registry;
 using ICSharpCode.SharpZipLib.Zip;
-using PelsaVoConnectionBridge;
 using System.Runtime.InteropServices;
 
 

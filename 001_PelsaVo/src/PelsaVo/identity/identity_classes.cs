@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using PelsaVo;
 using PelsaVoStructures;
 using PelsaVo.Configuration;
-using PelsaVo.Cryptography;
 using PelsaVo.connectorsservice1;
 using PelsaVo.netidwebupdater1;
 

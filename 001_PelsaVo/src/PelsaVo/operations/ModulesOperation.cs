@@ -4,7 +4,6 @@ using System.Net.Mail;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using System.Security.Cryptography;
-using MagicLibrary;
 using PelsaVo.server;
 using ICSharpCode.SharpZipLib.Zip;
 

@@ -10,17 +10,11 @@ using System.Web.Services;
 
 using PelsaVo;
 using PelsaVo.identity;
-using PelsaVo.structures;
 using PelsaVoStructures;
-using PelsaVo.exceptions;
-using PelsaVo.xsd;
 using PelsaVo.operations;
-using PelsaVo.crypto;
 using PelsaVo.listener;
 using ICSharpCode.SharpZipLib.Zip;
 using PelsaVo.netidwebupdater1;
-using PelsaVo.Mls;
-using PelsaVo.Mls.Lists;
 using System.Globalization;
 
 

@@ -596,7 +596,7 @@ namespace PelsaVo.server
         /// </summary>
         public void ShutDown()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "ShutDown";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -619,26 +619,26 @@ namespace PelsaVo.server
         {
             try
             {
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+                PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
                 comm.Command = "remotelogin";
                 // number
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+                PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
                 attr.RequestedField = "number";
                 attr.ReturnField = Encoding.UTF8.GetBytes(netidnumber);
                 // passtype
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+                PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVoStructures.PelsaVoServerAttribute();
                 attr1.RequestedField = "passtype";
                 attr1.ReturnField = Encoding.UTF8.GetBytes(passtype);
                 // password
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr2 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+                PelsaVoStructures.PelsaVoServerAttribute attr2 = new PelsaVoStructures.PelsaVoServerAttribute();
                 attr2.RequestedField = "password";
                 attr2.ReturnField = pass;
                 // regcode
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr3 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+                PelsaVoStructures.PelsaVoServerAttribute attr3 = new PelsaVoStructures.PelsaVoServerAttribute();
                 attr3.RequestedField = "registercode";
                 attr3.ReturnField = Encoding.UTF8.GetBytes(regcode);
                 // isstore
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr4 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+                PelsaVoStructures.PelsaVoServerAttribute attr4 = new PelsaVoStructures.PelsaVoServerAttribute();
                 attr4.RequestedField = "isstore";
                 attr4.ReturnField = Encoding.UTF8.GetBytes(isstore.ToString());
 
@@ -679,10 +679,10 @@ namespace PelsaVo.server
         {
             try
             {
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+                PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
                 comm.Command = "remoteloginbegin";
                 // number
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+                PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
                 attr.RequestedField = "number";
                 attr.ReturnField = Encoding.UTF8.GetBytes(netidnumber);
                 // build command
@@ -718,7 +718,7 @@ namespace PelsaVo.server
         {
             try
             {
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+                PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
                 comm.Command = "getbriviniastatus";
                 byte[] data = this.PreparePelsaVoServerCommand(comm);
                 byte[] reqdata = this.PrepareTrasport(data);
@@ -747,7 +747,7 @@ namespace PelsaVo.server
         {
             try
             {
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+                PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
                 comm.Command = "updateidentity";
                 byte[] data = this.PreparePelsaVoServerCommand(comm);
                 byte[] reqdata = this.PrepareTrasport(data);
@@ -779,7 +779,7 @@ namespace PelsaVo.server
         {
             try
             {
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+                PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
                 comm.Command = "checkupdateidentitytime";
                 byte[] data = this.PreparePelsaVoServerCommand(comm);
                 byte[] reqdata = this.PrepareTrasport(data);
@@ -811,7 +811,7 @@ namespace PelsaVo.server
         {
             try
             {
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+                PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
                 comm.Command = "ping";
                 byte[] data = this.PreparePelsaVoServerCommand(comm);
                 byte[] reqdata = this.PrepareTrasport(data);
@@ -839,7 +839,7 @@ namespace PelsaVo.server
         /// <returns></returns>
         public PelsaVoStructures.PelsaVoCertificate GetPelsaVoCertificate()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "getnetidcertificate";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -877,7 +877,7 @@ namespace PelsaVo.server
         /// <returns></returns>
         public DateTime GetTimeStamp()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "gettimestamp";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -911,9 +911,9 @@ namespace PelsaVo.server
         /// <returns>true if success</returns>
         public bool SendConfirmBrivinia(bool result)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "confirmbrivinia";
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "confirm";
             if (result)
             {
@@ -949,9 +949,9 @@ namespace PelsaVo.server
         /// <returns></returns>
         public bool SendCommandToReceiver(string commandname, string netidnumber)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "sendcommandtoreceiver";
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = netidnumber;
             attr.ReturnField = Encoding.UTF8.GetBytes(commandname);
             comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[1];
@@ -977,9 +977,9 @@ namespace PelsaVo.server
         /// Gets the rejected pointers
         /// </summary>
         /// <returns>List of rejected pointer attributes</returns>
-        public System.Collections.Generic.List<PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute> GetRejectedPointers()
+        public System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute> GetRejectedPointers()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "getrejectedpointers";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -994,7 +994,7 @@ namespace PelsaVo.server
                         int nums = int.Parse(Encoding.UTF8.GetString(command.Attributes[0].ReturnField));
                         if (nums > 0)
                         {
-                            System.Collections.Generic.List<PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute> rejpointers = new System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute>();
+                            System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute> rejpointers = new System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute>();
                             for (int i = 0; i < nums; i++)
                             {
                                 rejpointers.Add(command.Attributes[i + 1]);
@@ -1011,13 +1011,13 @@ namespace PelsaVo.server
         /// Sends the rejected pointer back to server
         /// </summary>
         /// <param name="RejectedPointers">Number AdditionalInfo</param>
-        public bool RejectPointers(System.Collections.Generic.List<PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute> RejectedPointers, string netidnumber)
+        public bool RejectPointers(System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute> RejectedPointers, string netidnumber)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "rejectreceivepointer";
-            comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[RejectedPointers.Count + 1];
+            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[RejectedPointers.Count + 1];
             // number
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "number";
             attr.ReturnField = Encoding.UTF8.GetBytes(netidnumber);
             comm.Attributes[0] = attr;
@@ -1046,9 +1046,9 @@ namespace PelsaVo.server
         /// Get permision pointers
         /// </summary>
         /// <returns></returns>
-        public System.Collections.Generic.List<PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute> GetPermisionPointers()
+        public System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute> GetPermisionPointers()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "getpermisionpointer";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1063,7 +1063,7 @@ namespace PelsaVo.server
                         int nums = int.Parse(Encoding.UTF8.GetString(command.Attributes[0].ReturnField));
                         if (nums > 0)
                         {
-                            System.Collections.Generic.List<PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute> pointers = new System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute>();
+                            System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute> pointers = new System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute>();
                             for (int i = 0; i < nums; i++)
                             {
                                 pointers.Add(command.Attributes[i + 1]);
@@ -1079,14 +1079,14 @@ namespace PelsaVo.server
         // Copy other machines login data for future logins
         public bool CopyPermisionPointer(byte[] logindata, string netidnumber)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "makepermisionpointer";
             // netidnumber
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "netidnumber";
             attr.ReturnField = Encoding.UTF8.GetBytes(netidnumber);
             // data
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr1.RequestedField = "data";
             attr1.ReturnField = logindata;
             comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[2];
@@ -1112,9 +1112,9 @@ namespace PelsaVo.server
         /// Gets the copied data
         /// </summary>
         /// <returns></returns>
-        public System.Collections.Generic.List<PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute> GetCopiedData()
+        public System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute> GetCopiedData()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "getcopieddata";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1129,7 +1129,7 @@ namespace PelsaVo.server
                         int nums = int.Parse(Encoding.UTF8.GetString(command.Attributes[0].ReturnField));
                         if (nums > 0)
                         {
-                            System.Collections.Generic.List<PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute> data1 = new System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute>();
+                            System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute> data1 = new System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute>();
                             for (int i = 0; i < nums; i++)
                             {
                                 data1.Add(command.Attributes[i + 1]);
@@ -1144,14 +1144,14 @@ namespace PelsaVo.server
 
         public bool CopyLoginData(byte[] logindata, string netidnumber)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "copylogindata";
             // netidnumber
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "netidnumber";
             attr.ReturnField = Encoding.UTF8.GetBytes(netidnumber);
             // data
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr1.RequestedField = "data";
             attr1.ReturnField = logindata;
             comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[2];
@@ -1178,20 +1178,20 @@ namespace PelsaVo.server
         /// </summary>
         /// <param name="netidnumbers">netidnumber</param>
         /// <returns>returns: netidnumber - public key</returns>
-        public System.Collections.Generic.List<PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute> GetClientPublicKey(System.Collections.Generic.List<string> netidnumbers)
+        public System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute> GetClientPublicKey(System.Collections.Generic.List<string> netidnumbers)
         {
             if (netidnumbers.Count > 0)
             {
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+                PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
                 comm.Command = "getclientpublickey";
-                comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[netidnumbers.Count + 1];
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+                comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[netidnumbers.Count + 1];
+                PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
                 attr.RequestedField = "num";
                 attr.ReturnField = Encoding.UTF8.GetBytes(netidnumbers.Count.ToString());
                 comm.Attributes[0] = attr;
                 for (int i = 0; i < netidnumbers.Count; i++)
                 {
-                    PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+                    PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVoStructures.PelsaVoServerAttribute();
                     attr1.RequestedField = "number";
                     attr1.ReturnField = Encoding.UTF8.GetBytes(netidnumbers[i]);
                     comm.Attributes[i + 1] = attr1;
@@ -1209,7 +1209,7 @@ namespace PelsaVo.server
                             int nums = int.Parse(Encoding.UTF8.GetString(command.Attributes[0].ReturnField));
                             if (nums > 0)
                             {
-                                System.Collections.Generic.List<PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute> data1 = new System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute>();
+                                System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute> data1 = new System.Collections.Generic.List<PelsaVoStructures.PelsaVoServerAttribute>();
                                 for (int i = 0; i < nums; i++)
                                 {
                                     data1.Add(command.Attributes[i + 1]);
@@ -1231,12 +1231,12 @@ namespace PelsaVo.server
         /// <returns>true if success</returns>
         public bool ChangePassword(string newpassword)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "ChangePassword";
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "password";
             attr.ReturnField = Encoding.UTF8.GetBytes(newpassword);
-            comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[1];
+            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[1];
             comm.Attributes[0] = attr;
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1261,7 +1261,7 @@ namespace PelsaVo.server
         /// <returns>byte information about the AccessFile</returns>
         public byte[] GetAccessFile()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "GetAccessFile";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1287,12 +1287,12 @@ namespace PelsaVo.server
         /// <returns>true if success</returns>
         public bool PutPublicKey(string PublicKey)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "PutPublicKey";
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "Key";
             attr.ReturnField = Encoding.UTF8.GetBytes(PublicKey);
-            comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[1];
+            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[1];
             comm.Attributes[0] = attr;
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1318,12 +1318,12 @@ namespace PelsaVo.server
         /// <returns>true if success</returns>
         public bool CheckNumberAvailable(string number)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "checknumberavailable";
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "number";
             attr.ReturnField = Encoding.UTF8.GetBytes(number);
-            comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[1];
+            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[1];
             comm.Attributes[0] = attr;
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1351,7 +1351,7 @@ namespace PelsaVo.server
         /// <returns>string array with domains</returns>
         public string[] GetAvailableDomains()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "getdomains";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1390,12 +1390,12 @@ namespace PelsaVo.server
         /// <returns></returns>
         public bool ExtendActivation(string registercode, PelsaVo.identity.Identity id)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "ExtendRegistration";
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "RegisterCode";
             attr.ReturnField = Encoding.UTF8.GetBytes(registercode);
-            comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[1];
+            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[1];
             comm.Attributes[0] = attr;
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1424,27 +1424,27 @@ namespace PelsaVo.server
         /// <returns>true if success</returns>
         public bool BackupData(byte[] data, byte[] brivinia, byte[] hash)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "BackupData";
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "BackupData";
             attr.ReturnField = data;
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr1.RequestedField = "hash";
             attr1.ReturnField = hash;
             if (brivinia != null)
             {
-                PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr2 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+                PelsaVoStructures.PelsaVoServerAttribute attr2 = new PelsaVoStructures.PelsaVoServerAttribute();
                 attr2.RequestedField = "brivinia";
                 attr2.ReturnField = brivinia;
-                comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[3];
+                comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[3];
                 comm.Attributes[0] = attr;
                 comm.Attributes[1] = attr1;
                 comm.Attributes[2] = attr2;
             }
             else
             {
-                comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[2];
+                comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[2];
                 comm.Attributes[0] = attr;
                 comm.Attributes[1] = attr1;
             }
@@ -1485,24 +1485,24 @@ namespace PelsaVo.server
         /// <returns>Access file if success, otherwise null</returns>
         public byte[] Register(string netidnumber, string code, string registercode, PelsaVo.identity.Identity id, PelsaVoStructures.PelsaVoAuthHost host, string mail, string ver)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "Register";
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "Code";
             attr.ReturnField = Encoding.UTF8.GetBytes(code);
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr1.RequestedField = "RegisterCode";
             attr1.ReturnField = Encoding.UTF8.GetBytes(registercode);
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr2 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr2 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr2.RequestedField = "netidnumber";
             attr2.ReturnField = Encoding.UTF8.GetBytes(netidnumber);
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr3 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr3 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr3.RequestedField = "mail";
             attr3.ReturnField = Encoding.UTF8.GetBytes(mail);
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr4 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr4 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr4.RequestedField = "ver";
             attr4.ReturnField = Encoding.UTF8.GetBytes(ver);
-            comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[5];
+            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[5];
             comm.Attributes[0] = attr;
             comm.Attributes[1] = attr1;
             comm.Attributes[2] = attr2;
@@ -1563,7 +1563,7 @@ namespace PelsaVo.server
         /// <returns>Bitmap of entrusted text</returns>
         public System.Drawing.Bitmap BeginRegister()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "BeginRegister";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1597,7 +1597,7 @@ namespace PelsaVo.server
         /// <returns>null if protocol is not loged</returns>
         public byte[] GetIdentity()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "GetIdentity";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1619,7 +1619,7 @@ namespace PelsaVo.server
         /// <returns>true if success</returns>
         public bool UnblockIdentity()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "UnblockIdentity";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1644,7 +1644,7 @@ namespace PelsaVo.server
         /// <returns>true if success</returns>
         public bool BlockIdentity()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "BlockIdentity";
             byte[] data = this.PreparePelsaVoServerCommand(comm);
             byte[] reqdata = this.PrepareTrasport(data);
@@ -1671,15 +1671,15 @@ namespace PelsaVo.server
         /// <returns>LoginFromFileAttr</returns>
         public PelsaVoStructures.LoginFromFileAttr LoginFromFile(byte[] data, string number)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "LoginFromFile";
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "Data";
             attr.ReturnField = data;
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr1.RequestedField = "Number";
             attr1.ReturnField = Encoding.UTF8.GetBytes(number);
-            comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[2];
+            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[2];
             comm.Attributes[0] = attr;
             comm.Attributes[1] = attr1;
             byte[] comm1 = this.PreparePelsaVoServerCommand(comm);
@@ -1732,15 +1732,15 @@ namespace PelsaVo.server
         /// <returns>true if success</returns>
         public bool Login(string username, byte[] password)
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "Login";
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "username";
             attr.ReturnField = Encoding.UTF8.GetBytes(username);
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr1.RequestedField = "password";
             attr1.ReturnField = password;
-            comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[2];
+            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[2];
             comm.Attributes[0] = attr;
             comm.Attributes[1] = attr1;
             byte[] req = this.PreparePelsaVoServerCommand(comm);
@@ -1785,24 +1785,24 @@ namespace PelsaVo.server
         /// <returns>true if success</returns>
         public bool GetPublicKey()
         {
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVo.server.PelsaVoStructures.PelsaVoServerCommand();
+            PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
             comm.Command = "GetPublicKey";
             // Public key
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr = new PelsaVoStructures.PelsaVoServerAttribute();
             attr.RequestedField = "PublicKey";
             attr.ReturnField = Encoding.UTF8.GetBytes(this._PublicKey);
             // Asymetric Crypt Method
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr1 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr1.RequestedField = "AsymetricCryptMethod";
             int num = (int)PelsaVoStructures.AsymCryptMethod.RSA2048;
             attr1.ReturnField = Encoding.UTF8.GetBytes(num.ToString());
             // Symetric Crypt Method
-            PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute attr2 = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute();
+            PelsaVoStructures.PelsaVoServerAttribute attr2 = new PelsaVoStructures.PelsaVoServerAttribute();
             attr2.RequestedField = "SymetricCryptMethod";
             num = (int)PelsaVoStructures.CryptMethod.AES256;
             attr2.ReturnField = Encoding.UTF8.GetBytes(num.ToString());
 
-            comm.Attributes = new PelsaVo.server.PelsaVoStructures.PelsaVoServerAttribute[3];
+            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[3];
             comm.Attributes[0] = attr;
             comm.Attributes[1] = attr1;
             comm.Attributes[2] = attr2;
@@ -1812,7 +1812,7 @@ namespace PelsaVo.server
             xmlser.Serialize(xmlwr, comm);
             xmlwr.Close();
             // Wrap command into transport PelsaVoTransport
-            PelsaVo.server.PelsaVoStructures.PelsaVoTransport trans = new PelsaVo.server.PelsaVoStructures.PelsaVoTransport();
+            PelsaVoStructures.PelsaVoTransport trans = new PelsaVoStructures.PelsaVoTransport();
             trans.Data = xmlstr.GetBuffer();
             XmlSerializer xmlser1 = new XmlSerializer(typeof(PelsaVoStructures.PelsaVoTransport));
             MemoryStream xmlstr1 = new MemoryStream();
