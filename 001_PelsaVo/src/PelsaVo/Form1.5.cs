@@ -26,6 +26,9 @@ namespace PelsaVo
 		public Form1()
 		{
 			InitializeComponent();
+			// Mono finalizes a disposed NotifyIcon that showed a balloon, once its window system
+			// is gone, and the program then fails as it exits.
+			this.Disposed += delegate { GC.SuppressFinalize(this.notifyIcon1); };
 			this.notifyIcon1.Icon = new Icon(AppDomain.CurrentDomain.BaseDirectory + "Appdisabled.ico");
 			this.Icon = this.notifyIcon1.Icon;
 			_configuration = new PelsaVoConfiguration();

@@ -24,6 +24,7 @@ namespace PelsaVo.Configuration
         /// </summary>
         public void AddLocation(string path)
         {
+            path = path.Replace('/', '\\');
             bool found = false;
             foreach (string str in confstructure.Locations)
             {
@@ -39,6 +40,7 @@ namespace PelsaVo.Configuration
         }
         public void RemoveLocation(string path)
         {
+            path = path.Replace('/', '\\');
             // Walks backwards so RemoveAt does not shift entries still to be checked; every copy
             // of the path is removed.
             for (int i = confstructure.Locations.Count - 1; i > -1; i--)
@@ -51,6 +53,7 @@ namespace PelsaVo.Configuration
         }
         public void ChangeLocation(string oldpath, string newpath)
         {
+            newpath = newpath.Replace('/', '\\');
             // Replaces every matching entry; if newpath already exists, duplicates can result.
             for (int i = 0; i < confstructure.Locations.Count; i++)
             {

@@ -18,7 +18,6 @@ namespace PelsaVo.identity
     public partial class Identity
     {
         public string IdentityName;
-        public string IdentityPath;
         public string _PelsaVoNumber;
         public PelsaVoHashPassword PassHash;
         public Form1 host;
@@ -37,6 +36,7 @@ namespace PelsaVo.identity
         private ArrayList _OtherFiles = new ArrayList();
         private string _BriviniaPath = "";
         private string _Status = "NotConnected";
+        private string _IdentityPath;
 
         public Identity()
         {
@@ -44,6 +44,16 @@ namespace PelsaVo.identity
         }
 
         #region Properties
+        /// <summary>
+        /// The .idt file's path, always with backslashes, as the program's path handling expects
+        /// (under Mono, MONO_IOMAP=all maps them).
+        /// </summary>
+        public string IdentityPath
+        {
+            get { return _IdentityPath; }
+            set { _IdentityPath = value == null ? null : value.Replace('/', '\\'); }
+        }
+
         public string PelsaVoNumber
         {
             get { return _PelsaVoNumber; }
