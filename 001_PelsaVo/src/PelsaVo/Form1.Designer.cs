@@ -647,7 +647,6 @@ namespace PelsaVo
 			//
 			this.ClientSize = new System.Drawing.Size(800, 560);
 			this.Controls.Add(this.splitContainer1);
-			this.splitContainer1.SplitterDistance = 220;
 			this.Controls.Add(this.toolStrip1);
 			this.Controls.Add(this.menuStrip1);
 			this.Controls.Add(this.statusStrip1);
@@ -657,6 +656,7 @@ namespace PelsaVo
 			this.Shown += new System.EventHandler(this.Form1_Shown);
 			this.ResumeLayout(false);
 			this.PerformLayout();
+			this.splitContainer1.SplitterDistance = 220;
 		}
 
 		private static System.Windows.Forms.Label NewLabel(string text, int x, int y)
