@@ -27,6 +27,8 @@ namespace Brivinia.Tests
             if (Directory.Exists(Base + "Data")) Directory.Delete(Base + "Data", true);
             Directory.CreateDirectory(Base + "Data");
             File.Delete(Base + "pelsavo.ncf");
+            // Mono's file dialogs open on the desktop folder and complain where there is none.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             Form1 form = new Form1();
             foreach (string timer in new[] { "timer1", "sourcetimer", "servertimer", "pointertimer", "pingtimer", "conntimer" })
             {
@@ -44,7 +46,7 @@ namespace Brivinia.Tests
         {
             foreach (Timer timer in answers) timer.Dispose();
             answers.Clear();
-            form.MyDispose(true);
+            if (!form.IsDisposed) form.MyDispose(true);
             foreach (Form open in Application.OpenForms.Cast<Form>().ToArray()) open.Dispose();
             for (int i = 0; i < 5; i++) Application.DoEvents();
         }
@@ -121,7 +123,8 @@ namespace Brivinia.Tests
                 timer.Stop();
                 answers.Remove(timer);
                 timer.Dispose();
-                answer(found);
+                if (found.InvokeRequired) found.BeginInvoke(answer, found);
+                else answer(found);
             };
             timer.Start();
         }
@@ -141,7 +144,7 @@ namespace Brivinia.Tests
         {
             Answer<Form>(box =>
             {
-                Button ok = FindButton(box, "Open");
+                Button ok = FindButton(box, "Open") ?? FindButton(box, "Save");
                 if (ok != null) ok.PerformClick();
                 else box.DialogResult = DialogResult.OK;
             }, box => box.GetType().Name == "DialogForm");
