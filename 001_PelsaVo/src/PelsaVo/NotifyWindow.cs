@@ -84,6 +84,36 @@ namespace PelsaVo
             }
         }
 
+        /// <summary>
+        /// IdentityManagement sets these from the listener's and the server's threads; the
+        /// window takes them on its own thread.
+        /// </summary>
+        public new bool TopMost
+        {
+            get { return base.TopMost; }
+            set
+            {
+                if (this.InvokeRequired) this.Invoke(new MethodInvoker(delegate { base.TopMost = value; }));
+                else base.TopMost = value;
+            }
+        }
+
+        public new bool TopLevel
+        {
+            get { return base.TopLevel; }
+            set
+            {
+                if (this.InvokeRequired) this.Invoke(new MethodInvoker(delegate { base.TopLevel = value; }));
+                else base.TopLevel = value;
+            }
+        }
+
+        public new void BringToFront()
+        {
+            if (this.InvokeRequired) this.Invoke(new MethodInvoker(base.BringToFront));
+            else base.BringToFront();
+        }
+
         public void ShowNotifyWindow()
         {
             if (this.InvokeRequired)

@@ -97,7 +97,24 @@ namespace PelsaVo.identity
             try
             {
                 byte[] file = identitydata ?? File.ReadAllBytes(IdentityPath);
-                byte[] hash = new SHA512Managed().ComputeHash(password);
+                if (!LoadData(new SHA512Managed().ComputeHash(password), file)) return false;
+                _BriviniaPath = briviniapath;
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Reads an identity file's bytes under the password hash; false when they are not the
+        /// identity of that password.
+        /// </summary>
+        private bool LoadData(byte[] hash, byte[] file)
+        {
+            try
+            {
                 byte[] check = new SHA512Managed().ComputeHash(hash);
                 for (int i = 0; i < check.Length; i++)
                 {
@@ -114,7 +131,6 @@ namespace PelsaVo.identity
                 _OtherFiles = new ArrayList(data.OtherFiles ?? new PelsaVoOtherDataFileList[0]);
                 _PermisionPointers = new ArrayList(data.PermisionPointers ?? new PelsaVoLoginData[0]);
                 _Certificates = new ArrayList(data.Certificates ?? new PelsaVoCertificate[0]);
-                _BriviniaPath = briviniapath;
                 return true;
             }
             catch
@@ -387,8 +403,17 @@ namespace PelsaVo.identity
         #endregion
 
         #region Permission pointers
+        /// <summary>
+        /// Takes a received pointer; one that the same sender sent again for the same service
+        /// replaces the earlier.
+        /// </summary>
         public void AddPermisionPointer(PelsaVoLoginData pointer)
         {
+            for (int i = _PermisionPointers.Count - 1; i > -1; i--)
+            {
+                PelsaVoLoginData old = (PelsaVoLoginData)_PermisionPointers[i];
+                if (old.Sender == pointer.Sender && old.ServiceName == pointer.ServiceName) _PermisionPointers.RemoveAt(i);
+            }
             _PermisionPointers.Add(pointer);
         }
 
