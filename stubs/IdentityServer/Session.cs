@@ -443,7 +443,8 @@ public class Session
 
     /// <summary>
     /// Checks the code and the password against the number's backup, then asks the owner's
-    /// connected program to confirm; only then the password and the identity are sent.
+    /// connected program to confirm; only then the identity is sent, with the password to open
+    /// it, or with its Brivinia file for a copy to store.
     /// </summary>
     private void RemoteLogin(PelsaVoServerCommand command)
     {
@@ -492,7 +493,9 @@ public class Session
             Reply("ERR");
             return;
         }
-        Reply(Command("remotelogin", Attr("password", password), Attr("identity", account.Backup)));
+        // A copy to store gets the Brivinia file; a remote log-in the password to open the copy.
+        byte[] first = Text(command, "isstore") == true.ToString() ? account.Brivinia ?? new byte[0] : password;
+        Reply(Command("remotelogin", Attr("password", first), Attr("identity", account.Backup)));
     }
 
     /// <summary>
