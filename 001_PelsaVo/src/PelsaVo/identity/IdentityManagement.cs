@@ -1016,10 +1016,44 @@ namespace PelsaVo.identity
         #endregion
 
         #region Получение структуры регистрации
+        /// <summary>
+        /// The page's requested fields (personal field name, page field name) answered from the
+        /// personal data of the identity; with several identities the user chooses one.
+        /// </summary>
         public PelsaVoStructures.ReturnValues GetRegisterData(PelsaVoStructures.PelsaVoAttribute[] requestedfields, string servicename)
         {
+            Identity id = _IdentityList.Count == 1 ? (Identity)_IdentityList[0] : null;
+            if (_IdentityList.Count > 1)
+            {
+                ChooseIdentity ci = new ChooseIdentity();
+                ci.idlist.Items.AddRange(GetIDNames());
+                ci.idlist.SelectedIndex = 0;
+                if (ci.ShowDialog() == DialogResult.OK) id = GetIDByName(ci.idlist.Text);
+            }
+            if (id == null) return null;
+            PelsaVoStructures.PelsaVoPersonalData pd = id.GetPersonalData();
+            string[,] fields = { { "firstname", pd.FirstName }, { "lastname", pd.LastName }, { "email", First(pd.emails) }, { "country", pd.Country }, { "region", pd.Region }, { "city", pd.City }, { "street", pd.Street }, { "zipcode", pd.Zipcode }, { "dateofbirth", pd.DateOfBirth }, { "phone", First(pd.Phones) }, { "mobile", First(pd.Mobiles) } };
+            ArrayList found = new ArrayList();
+            for (int i = 0; i < fields.GetLength(0); i++)
+            {
+                string name = FindReturnFieldName(requestedfields, fields[i, 0]);
+                if (name != null && fields[i, 1] != null)
+                {
+                    PelsaVoStructures.ReturnAttribute attr = new PelsaVoStructures.ReturnAttribute();
+                    attr.Name = name;
+                    attr.Value = Encoding.UTF8.GetBytes(fields[i, 1]);
+                    found.Add(attr);
+                }
+            }
+            if (found.Count == 0) return null;
+            PelsaVoStructures.ReturnValues values = new PelsaVoStructures.ReturnValues();
+            values.Attributes = (PelsaVoStructures.ReturnAttribute[])found.ToArray(typeof(PelsaVoStructures.ReturnAttribute));
+            return values;
+        }
 
-            return null;
+        private static string First(string[] values)
+        {
+            return values != null && values.Length > 0 ? values[0] : null;
         }
         /// <summary>
         /// Only the stored field name is lowered, so inputfieldname must already be lowercase to

@@ -1022,6 +1022,7 @@ namespace PelsaVo.listener
                         PelsaVoStructures.PelsaVoServerAttribute[] tData = this._idmanagement.GetLoginDataFromDomain(this.ServiceRequest.ServiceName);
                         if (tData != null && tData.Length > 0)
                         {
+                            RememberLoggedInData(this.ServiceRequest.ServiceName, tData);
                             PelsaVoStructures.PelsaVoServerCommand tlc = new PelsaVoStructures.PelsaVoServerCommand();
                             tlc.Command = "getloginfromurl";
                             tlc.Attributes = tData;
@@ -1045,6 +1046,7 @@ namespace PelsaVo.listener
                         PelsaVoStructures.PelsaVoServerAttribute[] tData = this._idmanagement.GetLoginDataFromUrl(this.ServiceRequest.ServiceName, this.loginurl, this.textfields, this.passfields);
                         if (tData != null && tData.Length > 0)
                         {
+                            RememberLoggedInData(this.ServiceRequest.ServiceName, tData);
                             PelsaVoStructures.PelsaVoServerCommand tlc = new PelsaVoStructures.PelsaVoServerCommand();
                             tlc.Command = "getloginfromurl";
                             tlc.Attributes = tData;
@@ -1064,6 +1066,25 @@ namespace PelsaVo.listener
                     }
             }
             catch { }
+        }
+
+        //the login data whose login and password were sent is the logged-in service's, whose additional data is read and saved
+        private void RememberLoggedInData(string servicename, PelsaVoStructures.PelsaVoServerAttribute[] sent)
+        {
+            foreach (PelsaVoStructures.PelsaVoLoginData ld in _idmanagement.GetLoginDataByDomain(servicename))
+            {
+                int found = 0;
+                foreach (PelsaVoStructures.PelsaVoServerAttribute attr in sent)
+                {
+                    string value = Encoding.UTF8.GetString(attr.ReturnField);
+                    if (value == Encoding.UTF8.GetString(ld.Login) || value == Encoding.UTF8.GetString(ld.Password)) found++;
+                }
+                if (found == sent.Length)
+                {
+                    _loggedindata = ld;
+                    return;
+                }
+            }
         }
 
         private bool SendData(byte[] data)

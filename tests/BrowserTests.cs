@@ -1,0 +1,235 @@
+using System;
+using System.Text;
+using System.Linq;
+using System.Threading;
+using netidconnectionbridge;
+using PelsaVo;
+using PelsaVo.identity;
+using PelsaVoStructures;
+using Xunit;
+using static Brivinia.Tests.ProgramHarness;
+
+namespace Brivinia.Tests
+{
+    /// <summary>
+    /// The listener's jobs, with the connection bridge as the plug-in that asks.
+    /// </summary>
+    public class BrowserTests
+    {
+        private static PelsaVoLoginData AddLogin(Identity id, string service, string login, string password, string url)
+        {
+            PelsaVoLoginData ldata = new PelsaVoLoginData();
+            ldata.ServiceName = service;
+            ldata.ServiceType = "www";
+            ldata.Domains = new[] { service };
+            ldata.Login = Encoding.UTF8.GetBytes(login);
+            ldata.Password = Encoding.UTF8.GetBytes(password);
+            if (url != null)
+            {
+                PelsaVoLoginURL lurl = new PelsaVoLoginURL();
+                lurl.URL = url;
+                lurl.AdditionalData = new PelsaVoAdditionalData[2];
+                lurl.AdditionalData[0].Name = "username";
+                lurl.AdditionalData[0].Data = Encoding.UTF8.GetBytes("user");
+                lurl.AdditionalData[1].Name = "password";
+                lurl.AdditionalData[1].Data = Encoding.UTF8.GetBytes("pass");
+                ldata.LoginUrls = new[] { lurl };
+            }
+            id.AddLoginData(ldata);
+            id.SaveIdentity();
+            return ldata;
+        }
+
+        /// <summary>
+        /// Runs the plug-in's call on its own thread while the program works.
+        /// </summary>
+        private static T Plugin<T>(Func<T> call)
+        {
+            T result = default(T);
+            Thread thread = new Thread(() => result = call());
+            thread.Start();
+            for (int i = 0; i < 3 && thread.IsAlive; i++) Pump(() => !thread.IsAlive);
+            return result;
+        }
+
+        private static ServerOperation Connect(bool keys)
+        {
+            ServerOperation bridge = new ServerOperation();
+            Assert.True(bridge.ConnectToServer());
+            if (keys) Assert.True(bridge.GetPublicKey(true));
+            return bridge;
+        }
+
+        private static Form1 Program()
+        {
+            Form1 form = StartWithUser("Home", "pw1");
+            Pump(Listening);
+            return form;
+        }
+
+        private static void Approve()
+        {
+            Answer<NotifyWindow>(n => n.approvebutton.PerformClick(), n => n.servicelist.Items.Count > 0);
+        }
+
+        [Fact]
+        public void DomainCheckAndPageLoginApprovedOrCancelled()
+        {
+            Form1 form = Program();
+            try
+            {
+                AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", "https://example.org/login");
+                Assert.True(Plugin(() => Connect(false).SendDomainExist("example.org")));
+                Assert.False(Plugin(() => Connect(false).SendDomainExist("other.example")));
+
+                ServerOperation bridge = Connect(true);
+                Approve();
+                Assert.True(Plugin(() => bridge.GetLoginDataFromSite("example.org", "https://example.org/login", "user'email", "pass")));
+                Assert.Equal("alice", bridge.GetAttributeValue("user"));
+                Assert.Equal("secret", bridge.GetAttributeValue("pass"));
+
+                bridge = Connect(true);
+                Answer<NotifyWindow>(n => n.cancelbutton.PerformClick(), n => n.servicelist.Items.Count > 0);
+                Assert.False(Plugin(() => bridge.GetLoginDataFromSite("example.org", "https://example.org/login")));
+                Assert.Equal(0, bridge.GetAttributesLength());
+            }
+            finally
+            {
+                Stop(form);
+            }
+        }
+
+        [Fact]
+        public void ApplicationLoginThenAdditionalDataSavedAndRead()
+        {
+            Form1 form = Program();
+            try
+            {
+                Identity home = form.idmanagement.GetIDByName("Home");
+                AddLogin(home, "app.example", "bob", "pw2", null);
+                ServerOperation bridge = Connect(true);
+                Approve();
+                Assert.True(Plugin(() => bridge.Login("app.example")));
+                Assert.Equal("bob", bridge.GetAttributeValue(0));
+                Assert.Equal("pw2", bridge.GetAttributeValue(1));
+
+                bridge.NewServerCommand();
+                bridge.AddCommandName("saveadditionaldata");
+                bridge.AddCommandAttribute("nickname", "bobby");
+                Assert.True(Plugin(() => bridge.SendCommand()));
+                Assert.Contains("nickname:ok", bridge.GetCommandName());
+                bridge.NewServerCommand();
+                bridge.AddCommandName("getadditionaldata");
+                bridge.AddCommandAttribute("nickname", "nickfield");
+                Assert.True(Plugin(() => bridge.SendCommand()));
+                Assert.Equal("bobby", bridge.GetAttributeValue("nickfield"));
+                Assert.Equal("nickname", Load(home.IdentityPath, "pw1").GetLoginDataByDomain("app.example").Cast<PelsaVoLoginData>().Single().AdditionalData[0].Name);
+            }
+            finally
+            {
+                Stop(form);
+            }
+        }
+
+        [Fact]
+        public void TypedLoginDataIsSavedInTheChosenIdentityUntilTheUserStopsTheQuestion()
+        {
+            Form1 form = Program();
+            try
+            {
+                Answer<AddIdentity>(d => { d.idname.Text = "Work"; d.button1.PerformClick(); });
+                Click(form, "toolStripButton1");
+                Answer<SavingDataRequest>(d => d.button1.PerformClick());
+                Answer<ChooseIdentity>(d => { d.idlist.SelectedItem = "Work"; d.button1.PerformClick(); });
+                Assert.True(Plugin(() => Connect(true).SaveLoginDataFromSite("user", "carol", "pass", "pw3", "shop.example", "https://shop.example/login", true, false)));
+                Identity work = form.idmanagement.GetIDByName("Work");
+                Assert.True(work.CheckLoginDataExist("shop.example", "carol", "pw3"));
+                Assert.Single(work.GetLoginDataByUrl("shop.example", "https://shop.example/login", "user", "pass"));
+
+                Answer<SavingDataRequest>(d => { d.checkBox1.Checked = true; d.button1.PerformClick(); });
+                Answer<ChooseIdentity>(d => { d.idlist.SelectedItem = "Home"; d.button1.PerformClick(); });
+                Assert.True(Plugin(() => Connect(true).SaveLoginDataFromSite("user", "dave", "pass", "pw4", "mail.example", "https://mail.example/", true, false)));
+                Assert.True(form.idmanagement.GetIDByName("Home").CheckLoginDataExist("mail.example", "dave", "pw4"));
+                Assert.False(Plugin(() => Connect(true).SaveLoginDataFromSite("user", "erin", "pass", "pw5", "news.example", "https://news.example/", true, false)));
+            }
+            finally
+            {
+                Stop(form);
+            }
+        }
+
+        [Fact]
+        public void DomainWithoutLoginDataIsBoundToChosenLoginData()
+        {
+            Form1 form = Program();
+            try
+            {
+                PelsaVoLoginData ldata = AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", null);
+                Answer<ChooseLoginForDomain>(d => d.button1.PerformClick());
+                Assert.True(Plugin(() => Connect(true).AddDomain("user", "pass", "forum.example", "https://forum.example/login")));
+                Assert.True(ldata.CheckDomainExist("forum.example"));
+                Assert.True(Plugin(() => Connect(false).SendDomainExist("forum.example")));
+            }
+            finally
+            {
+                Stop(form);
+            }
+        }
+
+        [Fact]
+        public void RegistrationFieldsOfAPageAreAnsweredFromPersonalData()
+        {
+            Form1 form = Program();
+            try
+            {
+                Identity home = form.idmanagement.GetIDByName("Home");
+                home.GetPersonalData().FirstName = "Alice";
+                home.GetPersonalData().emails = new[] { "alice@example.org" };
+                string page = "<html><body><form>...</form><PelsaVoServiceRequest><ServiceName>shop.example</ServiceName><ServiceType>www</ServiceType><Commands><PelsaVoCommand><Command>register</Command><Attributes>"
+                    + "<PelsaVoAttribute><RequestedField>firstname</RequestedField><ReturnField>fname</ReturnField></PelsaVoAttribute>"
+                    + "<PelsaVoAttribute><RequestedField>email</RequestedField><ReturnField>mail</ReturnField></PelsaVoAttribute>"
+                    + "</Attributes></PelsaVoCommand></Commands></PelsaVoServiceRequest></body></html>";
+                ServerOperation bridge = Connect(true);
+                Assert.True(bridge.GetServiceRequest(page));
+                Assert.True(Plugin(() => bridge.SendCommandAndCheck()));
+                Assert.Equal("Register", bridge.GetCommandName());
+                Assert.Equal("Alice", bridge.GetAttributeValue("fname"));
+                Assert.Equal("alice@example.org", bridge.GetAttributeValue("mail"));
+            }
+            finally
+            {
+                Stop(form);
+            }
+        }
+
+        [Fact]
+        public void AgentsGetTheMenuCommandsAndAreDisconnectedOnClose()
+        {
+            Form1 form = Program();
+            ServerOperation agent = Connect(true);
+            string[] heard = new string[3];
+            Thread thread = new Thread(() =>
+            {
+                string[] commands = { "addagent", "actioncomplete", "actioncomplete" };
+                for (int i = 0; i < 3; i++)
+                {
+                    agent.NewServerCommand();
+                    agent.AddCommandName(commands[i]);
+                    agent.SendCommand();
+                    heard[i] = agent.GetCommandName();
+                }
+            });
+            thread.Start();
+            Pump(() => form.idmanagement.IsAnyAgent());
+            Click(form, "tryLoginAgainToolStripMenuItem");
+            Pump(() => heard[0] != null);
+            Thread.Sleep(300);
+            Click(form, "addDomainToolStripMenuItem");
+            Pump(() => heard[1] != null);
+            Thread.Sleep(300);
+            Stop(form);
+            thread.Join(10000);
+            Assert.Equal(new[] { "loginagain", "adddomain", "disconnect" }, heard);
+        }
+    }
+}
