@@ -60,6 +60,17 @@ namespace Brivinia.Tests
             return bridge;
         }
 
+        /// <summary>
+        /// One call on a new connection, closed after it.
+        /// </summary>
+        private static bool Once(bool keys, Func<ServerOperation, bool> call)
+        {
+            ServerOperation bridge = Connect(keys);
+            bool result = call(bridge);
+            bridge.DisconectFromServer();
+            return result;
+        }
+
         private static Form1 Program()
         {
             Form1 form = StartWithUser("Home", "pw1");
@@ -79,19 +90,21 @@ namespace Brivinia.Tests
             try
             {
                 AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", "https://example.org/login");
-                Assert.True(Plugin(() => Connect(false).SendDomainExist("example.org")));
-                Assert.False(Plugin(() => Connect(false).SendDomainExist("other.example")));
+                Assert.True(Plugin(() => Once(false, b => b.SendDomainExist("example.org"))));
+                Assert.False(Plugin(() => Once(false, b => b.SendDomainExist("other.example"))));
 
                 ServerOperation bridge = Connect(true);
                 Approve();
                 Assert.True(Plugin(() => bridge.GetLoginDataFromSite("example.org", "https://example.org/login", "user'email", "pass")));
                 Assert.Equal("alice", bridge.GetAttributeValue("user"));
                 Assert.Equal("secret", bridge.GetAttributeValue("pass"));
+                bridge.DisconectFromServer();
 
                 bridge = Connect(true);
                 Answer<NotifyWindow>(n => n.cancelbutton.PerformClick(), n => n.servicelist.Items.Count > 0);
                 Assert.False(Plugin(() => bridge.GetLoginDataFromSite("example.org", "https://example.org/login")));
                 Assert.Equal(0, bridge.GetAttributesLength());
+                bridge.DisconectFromServer();
             }
             finally
             {
@@ -123,6 +136,7 @@ namespace Brivinia.Tests
                 bridge.AddCommandAttribute("nickname", "nickfield");
                 Assert.True(Plugin(() => bridge.SendCommand()));
                 Assert.Equal("bobby", bridge.GetAttributeValue("nickfield"));
+                bridge.DisconectFromServer();
                 Assert.Equal("nickname", Load(home.IdentityPath, "pw1").GetLoginDataByDomain("app.example").Cast<PelsaVoLoginData>().Single().AdditionalData[0].Name);
             }
             finally
@@ -141,16 +155,16 @@ namespace Brivinia.Tests
                 Click(form, "toolStripButton1");
                 Answer<SavingDataRequest>(d => d.button1.PerformClick());
                 Answer<ChooseIdentity>(d => { d.idlist.SelectedItem = "Work"; d.button1.PerformClick(); });
-                Assert.True(Plugin(() => Connect(true).SaveLoginDataFromSite("user", "carol", "pass", "pw3", "shop.example", "https://shop.example/login", true, false)));
+                Assert.True(Plugin(() => Once(true, b => b.SaveLoginDataFromSite("user", "carol", "pass", "pw3", "shop.example", "https://shop.example/login", true, false))));
                 Identity work = form.idmanagement.GetIDByName("Work");
                 Assert.True(work.CheckLoginDataExist("shop.example", "carol", "pw3"));
                 Assert.Single(work.GetLoginDataByUrl("shop.example", "https://shop.example/login", "user", "pass"));
 
                 Answer<SavingDataRequest>(d => { d.checkBox1.Checked = true; d.button1.PerformClick(); });
                 Answer<ChooseIdentity>(d => { d.idlist.SelectedItem = "Home"; d.button1.PerformClick(); });
-                Assert.True(Plugin(() => Connect(true).SaveLoginDataFromSite("user", "dave", "pass", "pw4", "mail.example", "https://mail.example/", true, false)));
+                Assert.True(Plugin(() => Once(true, b => b.SaveLoginDataFromSite("user", "dave", "pass", "pw4", "mail.example", "https://mail.example/", true, false))));
                 Assert.True(form.idmanagement.GetIDByName("Home").CheckLoginDataExist("mail.example", "dave", "pw4"));
-                Assert.False(Plugin(() => Connect(true).SaveLoginDataFromSite("user", "erin", "pass", "pw5", "news.example", "https://news.example/", true, false)));
+                Assert.False(Plugin(() => Once(true, b => b.SaveLoginDataFromSite("user", "erin", "pass", "pw5", "news.example", "https://news.example/", true, false))));
             }
             finally
             {
@@ -166,9 +180,9 @@ namespace Brivinia.Tests
             {
                 PelsaVoLoginData ldata = AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", null);
                 Answer<ChooseLoginForDomain>(d => d.button1.PerformClick());
-                Assert.True(Plugin(() => Connect(true).AddDomain("user", "pass", "forum.example", "https://forum.example/login")));
+                Assert.True(Plugin(() => Once(true, b => b.AddDomain("user", "pass", "forum.example", "https://forum.example/login"))));
                 Assert.True(ldata.CheckDomainExist("forum.example"));
-                Assert.True(Plugin(() => Connect(false).SendDomainExist("forum.example")));
+                Assert.True(Plugin(() => Once(false, b => b.SendDomainExist("forum.example"))));
             }
             finally
             {
@@ -195,6 +209,7 @@ namespace Brivinia.Tests
                 Assert.Equal("Register", bridge.GetCommandName());
                 Assert.Equal("Alice", bridge.GetAttributeValue("fname"));
                 Assert.Equal("alice@example.org", bridge.GetAttributeValue("mail"));
+                bridge.DisconectFromServer();
             }
             finally
             {
