@@ -37,5 +37,35 @@ namespace Brivinia.Tests
                 Environment.SetEnvironmentVariable("MESSENGER_STATE", null);
             }
         }
+    
+        [Fact]
+        public void ConsoleWindowGetsItsLoginDataTypedFromTheClipboard()
+        {
+            string typed = Path.Combine(TempFolder(), "typed");
+            Environment.SetEnvironmentVariable("BRIVINIA_CONSOLE_TITLE", "console.example");
+            Environment.SetEnvironmentVariable("BRIVINIA_TYPED", typed);
+            Form1 form = StartWithUser("Home", "pw1");
+            try
+            {
+                Pump(Listening);
+                PelsaVoStructures.PelsaVoLoginData ldata = new PelsaVoStructures.PelsaVoLoginData();
+                ldata.ServiceName = "console.example";
+                ldata.ServiceType = "application";
+                ldata.Login = System.Text.Encoding.UTF8.GetBytes("root");
+                ldata.Password = System.Text.Encoding.UTF8.GetBytes("toor");
+                form.idmanagement.GetIDByName("Home").AddLoginData(ldata);
+                Answer<NotifyWindow>(n => n.approvebutton.PerformClick(), n => n.servicelist.Items.Count > 0);
+                Click(form, "loginInToConsoleApplicationToolStripMenuItem");
+                Pump(() => File.Exists(typed) && File.ReadAllLines(typed).Length == 2);
+                Assert.Equal(new[] { "login\troot", "password\ttoor" }, File.ReadAllLines(typed));
+                Pump(() => System.Windows.Forms.Clipboard.GetText() == "");
+                Assert.Equal("", System.Windows.Forms.Clipboard.GetText());
+            }
+            finally
+            {
+                Stop(form);
+                Environment.SetEnvironmentVariable("BRIVINIA_CONSOLE_TITLE", null);
+            }
+        }
     }
 }

@@ -28,6 +28,9 @@ namespace PelsaVo
 
         public void StartWndProcessing()
         {
+            // The window is never shown; its handle lets the checking threads reach the clipboard
+            // through it.
+            this.CreateHandle();
             try
             {
                 wnddisp1.StartWndProcessing();
@@ -50,10 +53,32 @@ namespace PelsaVo
 
         public void LogInToConsoleLogin()
         {
+            StartChecking();
         }
 
         public void LogInToConsolePassword()
         {
+            StartChecking();
+        }
+
+        /// <summary>
+        /// Logs in to the watched console window: a CheckingWndThread gets the login data for
+        /// its title and has them typed into it.
+        /// </summary>
+        private void StartChecking()
+        {
+            string title;
+            try
+            {
+                title = wnddisp.GetWindowTextDLL();
+            }
+            catch
+            {
+                return;
+            }
+            if (title == null || title == "") return;
+            CheckingWndThread checking = new CheckingWndThread(_PublicKey, _PrivateKey, title, wnddisp1.Handle, this);
+            checking.TryConnect();
         }
 
         public void GetTextToClipInv(string text)
