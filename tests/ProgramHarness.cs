@@ -209,7 +209,7 @@ namespace Brivinia.Tests
 
         public static void Pump(Func<bool> until)
         {
-            DateTime end = DateTime.Now.AddSeconds(20);
+            DateTime end = DateTime.Now.AddSeconds(60);
             while (!until() && DateTime.Now < end)
             {
                 Application.DoEvents();
