@@ -16,7 +16,7 @@ namespace Brivinia.Tests
     /// </summary>
     public class BrowserTests
     {
-        private static PelsaVoLoginData AddLogin(Identity id, string service, string login, string password, string url)
+        internal static PelsaVoLoginData AddLogin(Identity id, string service, string login, string password, string url)
         {
             PelsaVoLoginData ldata = new PelsaVoLoginData();
             ldata.ServiceName = service;
@@ -78,7 +78,7 @@ namespace Brivinia.Tests
             return form;
         }
 
-        private static void Approve()
+        internal static void Approve()
         {
             Answer<NotifyWindow>(n => n.approvebutton.PerformClick(), n => n.servicelist.Items.Count > 0);
         }

@@ -130,11 +130,15 @@ namespace Brivinia.Tests
         }
 
         /// <summary>
-        /// Answers the next message box with the result.
+        /// Answers the next message box with the result, and hands on its text.
         /// </summary>
-        public static void AnswerMessage(DialogResult result)
+        public static void AnswerMessage(DialogResult result, Action<string> text = null)
         {
-            Answer<Form>(box => box.DialogResult = result, box => box.GetType().Name == "MessageBoxForm");
+            Answer<Form>(box =>
+            {
+                if (text != null) text((string)Field(box, "msgbox_text"));
+                box.DialogResult = result;
+            }, box => box.GetType().Name == "MessageBoxForm");
         }
 
         /// <summary>
