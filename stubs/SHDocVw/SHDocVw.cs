@@ -1,9 +1,7 @@
 // Stand-in for Internet Explorer's SHDocVw library (a host program that cannot run here), with
 // only what the toolband calls: the page's address, its input fields and the events of a loaded
 // page and of a submitted form. A WebBrowser shows a page as its input fields, each a text box the
-// user types into, and a Submit button that posts them.
-using System;
-using System.Text;
+// user types into, and a Submit button.
 using System.Windows.Forms;
 
 namespace SHDocVw
@@ -84,8 +82,7 @@ namespace SHDocVw
         /// </summary>
         public void Submit()
         {
-            string post = string.Join("&", Array.ConvertAll(Document.inputs, i => i.name + "=" + Uri.EscapeDataString(i.value)));
-            object url = LocationURL, flags = 0, frame = null, data = Encoding.UTF8.GetBytes(post), headers = null;
+            object url = LocationURL, flags = 0, frame = null, data = null, headers = null;
             bool cancel = false;
             if (BeforeNavigate2 != null) BeforeNavigate2(this, ref url, ref flags, ref frame, ref data, ref headers, ref cancel);
             if (!cancel) Navigate(LocationURL);

@@ -163,24 +163,18 @@ namespace netidtoolbandie {
         }
 
         private void loginbutton_Click(object sender, EventArgs e) {
-            bindlogin = GetActiveElement().name;
+            bindlogin = ActiveElementName();
             BindMarked();
         }
 
         private void passwordbutton_Click(object sender, EventArgs e) {
-            bindpassword = GetActiveElement().name;
+            bindpassword = ActiveElementName();
             BindMarked();
         }
 
-        private ReturnActiveElement GetActiveElement() {
-            ReturnActiveElement active = new ReturnActiveElement();
+        private string ActiveElementName() {
             HTMLInputElement input = Explorer.Document.activeElement;
-            if (input != null) {
-                active.name = input.name;
-                active.value = input.value;
-                active.type = input.type;
-            }
-            return active;
+            return input == null ? null : input.name;
         }
 
         private void BindMarked() {
