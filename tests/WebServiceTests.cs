@@ -57,6 +57,9 @@ namespace Brivinia.Tests
         {
             AddUpdate(203);
             Form1 form = StartWithUser("Home", "pw1");
+            // The program ends itself for the setup with Application.Exit, which closes this form too.
+            Form probe = new Form();
+            probe.Show();
             try
             {
                 Answer<Update>(d => d.button1.PerformClick());
@@ -67,6 +70,7 @@ namespace Brivinia.Tests
                 foreach (int pid in setup) System.Diagnostics.Process.GetProcessById(pid).Kill();
                 Assert.True(File.Exists(Base + "update/setup.exe"));
                 Assert.False(File.Exists(Base + "newver.zip"));
+                Pump(() => probe.IsDisposed);
             }
             finally
             {

@@ -103,8 +103,8 @@ namespace netidtoolbandie {
                         if (bp != null) {
                             byte[] data = sop.SendData(bp);
                             if (data != null) {
-                                // A reply containing "ERR" anywhere is treated as no saved login.
-                                if (Encoding.UTF8.GetString(data).IndexOf("ERR") < 0) {
+                                // The reply "ERR" means no saved login; an encrypted reply may hold those letters.
+                                if (Encoding.UTF8.GetString(data) != "ERR") {
                                     PelsaVoServerCommand incmd = sop.ParseRequest(data);
 
                                     // The match ignores case, so "GetLoginFromURL" sent below
