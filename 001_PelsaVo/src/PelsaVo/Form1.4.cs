@@ -346,7 +346,7 @@ namespace PelsaVo
 							// before the success message.
 							info.Arguments = "/s netidtoolbandmaxthon.dll";
 							info.FileName = "regsvr32.exe";
-							info.WorkingDirectory = dir+@"\Plugin\brivinia\";
+							info.WorkingDirectory = (dir+@"\Plugin\brivinia\").Replace('\\', Path.DirectorySeparatorChar);
 							info.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
 							System.Diagnostics.Process p = System.Diagnostics.Process.Start(info);
 							p.WaitForExit();
