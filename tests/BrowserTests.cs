@@ -16,30 +16,6 @@ namespace Brivinia.Tests
     /// </summary>
     public class BrowserTests
     {
-        internal static PelsaVoLoginData AddLogin(Identity id, string service, string login, string password, string url)
-        {
-            PelsaVoLoginData ldata = new PelsaVoLoginData();
-            ldata.ServiceName = service;
-            ldata.ServiceType = "www";
-            ldata.Domains = new[] { service };
-            ldata.Login = Encoding.UTF8.GetBytes(login);
-            ldata.Password = Encoding.UTF8.GetBytes(password);
-            if (url != null)
-            {
-                PelsaVoLoginURL lurl = new PelsaVoLoginURL();
-                lurl.URL = url;
-                lurl.AdditionalData = new PelsaVoAdditionalData[2];
-                lurl.AdditionalData[0].Name = "username";
-                lurl.AdditionalData[0].Data = Encoding.UTF8.GetBytes("user");
-                lurl.AdditionalData[1].Name = "password";
-                lurl.AdditionalData[1].Data = Encoding.UTF8.GetBytes("pass");
-                ldata.LoginUrls = new[] { lurl };
-            }
-            id.AddLoginData(ldata);
-            id.SaveIdentity();
-            return ldata;
-        }
-
         /// <summary>
         /// Runs the plug-in's call on its own thread while the program works.
         /// </summary>
@@ -178,10 +154,20 @@ namespace Brivinia.Tests
             Form1 form = Program();
             try
             {
-                PelsaVoLoginData ldata = AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", null);
-                Answer<ChooseLoginForDomain>(d => d.button1.PerformClick());
+                PelsaVoLoginData home = AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", null);
+                Answer<AddIdentity>(d => { d.idname.Text = "Work"; d.button1.PerformClick(); });
+                Click(form, "toolStripButton1");
+                PelsaVoLoginData work = AddLogin(form.idmanagement.GetIDByName("Work"), "work.example", "bob", "pw2", null);
+                Answer<ChooseLoginForDomain>(d =>
+                {
+                    d.identitieslist.SelectedItem = "Work";
+                    typeof(System.Windows.Forms.ComboBox).GetMethod("OnSelectionChangeCommitted", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(d.identitieslist, new object[] { EventArgs.Empty });
+                    d.button1.PerformClick();
+                });
                 Assert.True(Plugin(() => Once(true, b => b.AddDomain("user", "pass", "forum.example", "https://forum.example/login"))));
-                Assert.True(ldata.CheckDomainExist("forum.example"));
+                Assert.True(work.CheckDomainExist("forum.example"));
+                Assert.Equal("https://forum.example/login", work.LoginUrls[0].URL);
+                Assert.False(home.CheckDomainExist("forum.example"));
                 Assert.True(Plugin(() => Once(false, b => b.SendDomainExist("forum.example"))));
             }
             finally

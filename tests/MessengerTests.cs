@@ -48,12 +48,7 @@ namespace Brivinia.Tests
             try
             {
                 Pump(Listening);
-                PelsaVoStructures.PelsaVoLoginData ldata = new PelsaVoStructures.PelsaVoLoginData();
-                ldata.ServiceName = "console.example";
-                ldata.ServiceType = "application";
-                ldata.Login = System.Text.Encoding.UTF8.GetBytes("root");
-                ldata.Password = System.Text.Encoding.UTF8.GetBytes("toor");
-                form.idmanagement.GetIDByName("Home").AddLoginData(ldata);
+                AddLogin(form.idmanagement.GetIDByName("Home"), "console.example", "root", "toor", null);
                 Answer<NotifyWindow>(n => n.approvebutton.PerformClick(), n => n.servicelist.Items.Count > 0);
                 Click(form, "loginInToConsoleApplicationToolStripMenuItem");
                 Pump(() => File.Exists(typed) && File.ReadAllLines(typed).Length == 2);

@@ -20,13 +20,13 @@ namespace Brivinia.Tests
         }
 
         /// <summary>
-        /// Starts the program with no identities and no configuration.
+        /// Starts the program with no identities and no configuration, or with those it has.
         /// </summary>
-        public static Form1 Start()
+        public static Form1 Start(bool keep = false)
         {
-            if (Directory.Exists(Base + "Data")) Directory.Delete(Base + "Data", true);
+            if (!keep && Directory.Exists(Base + "Data")) Directory.Delete(Base + "Data", true);
             Directory.CreateDirectory(Base + "Data");
-            File.Delete(Base + "pelsavo.ncf");
+            if (!keep) File.Delete(Base + "pelsavo.ncf");
             // Mono's file dialogs open on the desktop folder and complain where there is none.
             Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
             Form1 form = new Form1();
@@ -63,6 +63,7 @@ namespace Brivinia.Tests
             Answer<Password>(d => { d.passwordtext.Text = password; d.button1.PerformClick(); });
             form.Show();
             Pump(() => form.LoggedIn);
+            ((Timer)Field(form, "timer1")).Enabled = false;
             return form;
         }
 
@@ -186,6 +187,43 @@ namespace Brivinia.Tests
             PelsaVo.identity.Identity id = new PelsaVo.identity.Identity();
             id.IdentityPath = idtfile;
             return id.LoadIdentity(System.Text.Encoding.UTF8.GetBytes(password), "", null) ? id : null;
+        }
+
+        /// <summary>
+        /// Login data for a site, with the login URL and its fields where url is given, saved.
+        /// </summary>
+        public static PelsaVoStructures.PelsaVoLoginData AddLogin(PelsaVo.identity.Identity id, string service, string login, string password, string url)
+        {
+            PelsaVoStructures.PelsaVoLoginData ldata = new PelsaVoStructures.PelsaVoLoginData();
+            ldata.ServiceName = service;
+            ldata.ServiceType = "www";
+            ldata.Domains = new[] { service };
+            ldata.Login = System.Text.Encoding.UTF8.GetBytes(login);
+            ldata.Password = System.Text.Encoding.UTF8.GetBytes(password);
+            if (url != null)
+            {
+                PelsaVoStructures.PelsaVoLoginURL lurl = new PelsaVoStructures.PelsaVoLoginURL();
+                lurl.URL = url;
+                lurl.AdditionalData = new PelsaVoStructures.PelsaVoAdditionalData[2];
+                lurl.AdditionalData[0].Name = "username";
+                lurl.AdditionalData[0].Data = System.Text.Encoding.UTF8.GetBytes("user");
+                lurl.AdditionalData[1].Name = "password";
+                lurl.AdditionalData[1].Data = System.Text.Encoding.UTF8.GetBytes("pass");
+                ldata.LoginUrls = new[] { lurl };
+            }
+            id.AddLoginData(ldata);
+            id.SaveIdentity();
+            return ldata;
+        }
+
+        /// <summary>
+        /// The processes whose command line names the program.
+        /// </summary>
+        public static int[] Processes(string name)
+        {
+            return Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(n => n.All(char.IsDigit))
+                .Where(n => { try { return File.ReadAllText("/proc/" + n + "/cmdline").Contains(name); } catch { return false; } })
+                .Select(int.Parse).ToArray();
         }
 
         public static string TempFolder()

@@ -53,8 +53,15 @@ namespace Brivinia.Tests
                     d.button1.PerformClick();
                 });
                 Answer<firstruntutorials>(d => d.button1.PerformClick());
+                System.Drawing.Color shown = System.Drawing.Color.Empty;
                 Answer<Password>(d =>
                 {
+                    d.briviniaDisplay1.Refresh();
+                    using (System.Drawing.Bitmap screen = new System.Drawing.Bitmap(1, 1))
+                    {
+                        System.Drawing.Graphics.FromImage(screen).CopyFromScreen(d.briviniaDisplay1.PointToScreen(new System.Drawing.Point(10, 10)), System.Drawing.Point.Empty, new System.Drawing.Size(1, 1));
+                        shown = screen.GetPixel(0, 0);
+                    }
                     ClickPoint(d.briviniaDisplay1, 31, 42);
                     ClickPoint(d.briviniaDisplay1, 155, 125);
                     d.button1.PerformClick();
@@ -63,6 +70,7 @@ namespace Brivinia.Tests
                 Pump(() => form.LoggedIn);
                 Assert.Equal(new[] { "Travel" }, form.idmanagement.GetIDNames());
                 Assert.True(File.Exists(Path.Combine(folder, "Travel/Travel.mtk")));
+                Assert.True(shown.B > 150 && shown.R < 120, "the picture's steel blue is drawn, not " + shown);
 
                 Answer<Password>(d =>
                 {
@@ -386,8 +394,8 @@ namespace Brivinia.Tests
                 Assert.True(about);
 
                 Click(form, "toolStripButton5");
-                Pump(() => HelpProcesses().Length > 0);
-                int[] help = HelpProcesses();
+                Pump(() => Processes("Help.exe").Length > 0);
+                int[] help = Processes("Help.exe");
                 Assert.NotEmpty(help);
                 foreach (int pid in help) System.Diagnostics.Process.GetProcessById(pid).Kill();
 
@@ -406,13 +414,6 @@ namespace Brivinia.Tests
             {
                 Stop(form);
             }
-        }
-
-        private static int[] HelpProcesses()
-        {
-            return Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(n => n.All(char.IsDigit))
-                .Where(n => { try { return File.ReadAllText("/proc/" + n + "/cmdline").Contains("Help.exe"); } catch { return false; } })
-                .Select(int.Parse).ToArray();
         }
     }
 }

@@ -156,13 +156,8 @@ namespace Brivinia.Tests
                 Directory.CreateDirectory(Path.Combine(device, "Home"));
                 File.Copy(home.IdentityPath.Replace('\\', '/'), Path.Combine(device, "Home/Home.idt"));
                 Identity other = Load(Path.Combine(device, "Home/Home.idt"), "pw1");
-                PelsaVoStructures.PelsaVoLoginData ldata = new PelsaVoStructures.PelsaVoLoginData();
-                ldata.ServiceName = "example.org";
-                ldata.ServiceType = "www";
-                ldata.Login = Encoding.UTF8.GetBytes("alice");
-                ldata.Password = Encoding.UTF8.GetBytes("secret");
-                other.AddLoginData(ldata);
-                Thread.Sleep(1500);
+                AddLogin(other, "example.org", "alice", "secret", null);
+                Thread.Sleep(2500);
                 other.SaveIdentity(true);
                 other.IDFinalize();
 
@@ -173,6 +168,8 @@ namespace Brivinia.Tests
                 Tick(form, "servertimer");
                 Assert.True(home.CheckLoginDataExist("example.org", "alice", "secret"));
                 Assert.True(Load(Base + "Data/Home/Home.idt", "pw1").CheckLoginDataExist("example.org", "alice", "secret"));
+                Click(form, "button16");
+                Assert.False(home.updateid);
             }
             finally
             {
@@ -201,12 +198,7 @@ namespace Brivinia.Tests
                 Identity home = Register(form, "Home", "1001");
                 Identity work = Register(form, "Work", "1002");
                 RegisterWithoutKey("1003#brivinia.example");
-                PelsaVoStructures.PelsaVoLoginData ldata = new PelsaVoStructures.PelsaVoLoginData();
-                ldata.ServiceName = "example.org";
-                ldata.ServiceType = "www";
-                ldata.Login = Encoding.UTF8.GetBytes("alice");
-                ldata.Password = Encoding.UTF8.GetBytes("secret");
-                home.AddLoginData(ldata);
+                PelsaVoStructures.PelsaVoLoginData ldata = AddLogin(home, "example.org", "alice", "secret", null);
                 Select(form, "Home", PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Text_LoginData"));
                 ListView list = (ListView)Field(form, "logdatadatalistview");
 
@@ -284,6 +276,14 @@ namespace Brivinia.Tests
                 Identity remote = new Identity();
                 Assert.True(remote.LoadIdentity(result[0].ReturnField, "", result[1].ReturnField));
                 Assert.Equal("Home", remote.IdentityName);
+
+                // From the menu, the number's server is found by its domain through the web service.
+                bool asked = false;
+                Answer<RemoteAccessNumberEntry>(d => { d.netidnumber.Text = "1001#brivinia.example"; d.button1.PerformClick(); });
+                Answer<RemoteAccessPassword>(d => { asked = true; d.button2.PerformClick(); });
+                AnswerMessage(DialogResult.OK);
+                Click(form, "loginToRemoteIdentityToolStripMenuItem");
+                Assert.True(asked);
             }
             finally
             {
@@ -292,7 +292,7 @@ namespace Brivinia.Tests
         }
 
         [Fact]
-        public void ExpiryIsWarnedAndExtensionRefused()
+        public void ExpiryIsWarnedAfterTheStartsLogInExtensionRefusedAndExpiredNumberRefused()
         {
             Form1 form = StartWithUser("Home", "pw1");
             try
@@ -300,7 +300,6 @@ namespace Brivinia.Tests
                 Identity home = Register(form, "Home", "1001");
                 string expires = DateTime.Now.AddDays(5).ToString("yyyy-MM-dd");
                 home.EnterNewExpiredDate(expires);
-                Assert.True(form.idmanagement.CheckExpirationDate() < 10);
 
                 bool told = false;
                 Answer<ExtendRegistration>(d =>
@@ -313,6 +312,27 @@ namespace Brivinia.Tests
                 Click(form, "button10");
                 Assert.True(told);
                 Assert.Equal(expires, home.GetPersonalData().ActivationExpirationDate);
+
+                server.Change("1001#brivinia.example", a => a.Expires = DateTime.Now.AddMonths(-1).ToString("yyyy-MM-dd"));
+                Click(form, "button16");
+                Assert.Equal("NotConnected", home.Status);
+            }
+            finally
+            {
+                Stop(form);
+            }
+
+            File.Delete(Base + "newver.zip");
+            form = Start(true);
+            try
+            {
+                Answer<Password>(d => { d.passwordtext.Text = "pw1"; d.button1.PerformClick(); });
+                form.Show();
+                Pump(() => form.LoggedIn);
+                Assert.True(((System.Windows.Forms.Timer)Field(form, "timer1")).Enabled);
+                Tick(form, "timer1");
+                string warning = PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Text_ValidationDateExpire");
+                Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.Text.Contains(warning));
             }
             finally
             {

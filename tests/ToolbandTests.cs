@@ -60,7 +60,7 @@ namespace Brivinia.Tests
             Form1 form = Program();
             try
             {
-                BrowserTests.AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", "https://example.org/login");
+                AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", "https://example.org/login");
                 BrowserTests.Approve();
                 HTMLInputElement[] fields = Open("https://example.org/login", "user", "pass");
                 Pump(() => fields[1].value != "");
@@ -85,7 +85,7 @@ namespace Brivinia.Tests
             try
             {
                 Identity home = form.idmanagement.GetIDByName("Home");
-                BrowserTests.AddLogin(home, "example.org", "alice", "secret", null);
+                AddLogin(home, "example.org", "alice", "secret", null);
                 string said = null;
                 AnswerMessage(DialogResult.OK, t => said = t);
                 HTMLInputElement[] fields = Open("https://example.org/signin", "email", "pw");
@@ -144,7 +144,7 @@ namespace Brivinia.Tests
             Form1 form = Program();
             try
             {
-                BrowserTests.AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", null);
+                AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", null);
                 Pump(() => form.idmanagement.IsAnyAgent());
                 HTMLInputElement[] fields = Open("https://forum.example/login", "user", "pass");
                 string said = null;

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using PelsaVo;
-using PelsaVo.netidwebupdater1;
 using Xunit;
 using static Brivinia.Tests.ProgramHarness;
 
@@ -45,32 +44,47 @@ namespace Brivinia.Tests
             }
         }
 
-        private static int[] Processes(string name)
+        /// <summary>
+        /// Runs the message loop, as the program's start does, until the program ends it; false
+        /// when it still runs after a minute.
+        /// </summary>
+        private static bool RunUntilTheProgramEnds()
         {
-            return Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(n => n.All(char.IsDigit))
-                .Where(n => { try { return File.ReadAllText("/proc/" + n + "/cmdline").Contains(name); } catch { return false; } })
-                .Select(int.Parse).ToArray();
+            bool ended = true;
+            Timer guard = new Timer();
+            guard.Interval = 60000;
+            guard.Tick += delegate { ended = false; guard.Stop(); Application.ExitThread(); };
+            guard.Start();
+            Application.Run();
+            guard.Dispose();
+            return ended;
+        }
+
+        /// <summary>
+        /// Ends the setups the program started, and tells how many there were.
+        /// </summary>
+        private static int SetupsStarted()
+        {
+            Pump(() => Processes("setup.exe").Length > 0);
+            int[] setup = Processes("setup.exe");
+            foreach (int pid in setup) System.Diagnostics.Process.GetProcessById(pid).Kill();
+            return setup.Length;
         }
 
         [Fact]
-        public void UpdateAtStartIsDownloadedExtractedAndItsSetupStarted()
+        public void UpdateAtStartIsInstalledAndTheProgramEnds()
         {
             AddUpdate(203);
             Form1 form = StartWithUser("Home", "pw1");
-            // The program ends itself for the setup with Application.Exit, which closes this form too.
-            Form probe = new Form();
-            probe.Show();
             try
             {
                 Answer<Update>(d => d.button1.PerformClick());
                 typeof(Form1).GetMethod("timer1_Tick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
-                Pump(() => Processes("setup.exe").Length > 0);
-                int[] setup = Processes("setup.exe");
-                Assert.NotEmpty(setup);
-                foreach (int pid in setup) System.Diagnostics.Process.GetProcessById(pid).Kill();
+                Assert.True(RunUntilTheProgramEnds());
+                Assert.True(form.IsDisposed);
+                Assert.Equal(1, SetupsStarted());
                 Assert.True(File.Exists(Base + "update/setup.exe"));
                 Assert.False(File.Exists(Base + "newver.zip"));
-                Pump(() => probe.IsDisposed);
             }
             finally
             {
@@ -79,7 +93,7 @@ namespace Brivinia.Tests
         }
 
         [Fact]
-        public void CheckForUpdatesFromMenuOffersOnlyANewerPackage()
+        public void CheckForUpdatesFromMenuOffersOnlyANewerPackageAndInstallEndsTheProgram()
         {
             Form1 form = StartWithUser("Home", "pw1");
             try
@@ -98,6 +112,16 @@ namespace Brivinia.Tests
                 Click(form, "checkForUpdatesToolStripMenuItem");
                 Assert.True(offered);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(data, "updates/204.zip")), File.ReadAllBytes(Base + "newver.zip"));
+
+                File.Delete(Base + "newver.zip");
+                int asked = 0;
+                Answer<CheckForUpdates>(d => d.button1.PerformClick());
+                Answer<Update>(d => { asked++; d.button1.PerformClick(); });
+                Answer<Update>(d => { asked++; d.button1.PerformClick(); });
+                Click(form, "checkForUpdatesToolStripMenuItem");
+                Assert.True(RunUntilTheProgramEnds());
+                Assert.Equal(1, asked);
+                Assert.Equal(1, SetupsStarted());
             }
             finally
             {
@@ -183,17 +207,6 @@ namespace Brivinia.Tests
             {
                 Stop(form);
             }
-        }
-
-        [Fact]
-        public void DomainLookupsAndServerList()
-        {
-            PelsaVoUpdater updater = new PelsaVoUpdater();
-            Assert.Equal("localhost", updater.GetServerByDomain("brivinia.example"));
-            Assert.Equal("localhost", updater.CheckDomain("BRIVINIA.example"));
-            Assert.Equal("", updater.CheckDomain("unknown.example"));
-            Assert.Equal(new[] { "localhost", "id2.brivinia.example" }, updater.GetPelsaVoServerList());
-            Assert.False(updater.CheckUpdateAvailable(202));
         }
     }
 }

@@ -7,7 +7,8 @@
 //                      Brivinia, and the data other numbers sent it
 //   server.xml         the server's own key, which signs the access files
 //   server.log         what it did, the codes of its pictures among it
-// Registration asks for the code drawn in the BeginRegister picture and gives a 30-day trial.
+// Registration asks for the code drawn in the BeginRegister picture and gives a 30-day trial;
+// a number whose trial is over is refused at log-in.
 // ExtendRegistration is a licence check: it is always refused.
 using System;
 using System.Collections.Generic;
@@ -36,7 +37,6 @@ public class Account
     public string Mail;
     public string PublicKey;
     public string Expires;
-    public bool Blocked;
     public byte[] Backup;
     public string BackupTime;
     public byte[] Brivinia;

@@ -220,9 +220,6 @@ public class Session
             case "ping":
                 Reply("OK");
                 return;
-            case "gettimestamp":
-                Reply(Command("timestamp", Attr("time", Encoding.UTF8.GetBytes(DateTime.Now.ToString("s")))));
-                return;
             case "getdomains":
                 List<Item> domains = new List<Item>();
                 foreach (string domain in server.Domains()) domains.Add(new Item { From = "domain", Data = Encoding.UTF8.GetBytes(domain) });
@@ -239,7 +236,7 @@ public class Session
                 return;
             case "login":
                 Account account = server.Load(Text(command, "username"));
-                bool passed = account != null && !account.Blocked && Convert.ToBase64String(account.Password) == Convert.ToBase64String(Get(command, "password") ?? new byte[0]);
+                bool passed = account != null && DateTime.Parse(account.Expires) >= DateTime.Today && Convert.ToBase64String(account.Password) == Convert.ToBase64String(Get(command, "password") ?? new byte[0]);
                 if (passed) Number = account.Number;
                 Reply(passed ? "OK" : "ERR");
                 return;
@@ -251,7 +248,7 @@ public class Session
                     return;
                 }
                 Number = owner.Number;
-                Reply(Command("LoginFromFile", Attr("number", Encoding.UTF8.GetBytes(owner.Number)), Attr("status", Encoding.UTF8.GetBytes(owner.Blocked.ToString())), Attr("location", Encoding.UTF8.GetBytes(server.Host)), Attr("domain", Encoding.UTF8.GetBytes(Domain(owner.Number))), Attr("url", Encoding.UTF8.GetBytes(server.Host))));
+                Reply(Command("LoginFromFile", Attr("number", Encoding.UTF8.GetBytes(owner.Number)), Attr("location", Encoding.UTF8.GetBytes(server.Host)), Attr("domain", Encoding.UTF8.GetBytes(Domain(owner.Number))), Attr("url", Encoding.UTF8.GetBytes(server.Host))));
                 return;
             case "extendregistration":
                 server.Log("extension refused for " + Number);
@@ -281,13 +278,6 @@ public class Session
                 server.Change(Number, a => a.PublicKey = Text(command, "Key"));
                 Reply("OK");
                 return;
-            case "getaccessfile":
-                Reply(Command("AccessFile", Attr("file", server.AccessFile(me))));
-                return;
-            case "changepassword":
-                server.Change(Number, a => a.Password = Get(command, "password"));
-                Reply("OK");
-                return;
             case "backupdata":
                 server.Change(Number, a =>
                 {
@@ -297,7 +287,6 @@ public class Session
                 });
                 Reply("OK");
                 return;
-            case "getidentity":
             case "updateidentity":
                 Reply(me.Backup == null ? Command("ERR") : Command("updateidentity", Attr("identity", me.Backup)));
                 return;
@@ -340,12 +329,6 @@ public class Session
                 Reply(kept ? "OK" : "ERR");
                 if (kept) Notify(sender, "rejectedpointers", Number);
                 return;
-            case "sendcommandtoreceiver":
-                PelsaVoServerAttribute target = command.Attributes[0];
-                Session other = server.SessionOf(target.RequestedField);
-                Reply(other != null ? "OK" : "ERR");
-                if (other != null) other.Push(Encoding.UTF8.GetString(target.ReturnField), Number);
-                return;
             case "confirmbrivinia":
                 Reply("OK");
                 lock (this)
@@ -353,25 +336,6 @@ public class Session
                     confirmed = Text(command, "confirm") == "confirmbrivinia:ok";
                     Monitor.PulseAll(this);
                 }
-                return;
-            case "getbriviniastatus":
-                Reply("OK");
-                return;
-            case "getnetidcertificate":
-                PelsaVoCertificate certificate = new PelsaVoCertificate();
-                certificate.CertificateUUID = Number;
-                certificate.Header = new PelsaVoCertificateHeader();
-                certificate.Header.Name = Number;
-                certificate.Header.Publisher = server.Host;
-                certificate.Header.ValidateTo = me.Expires;
-                MemoryStream ms = new MemoryStream();
-                new XmlSerializer(typeof(PelsaVoCertificate)).Serialize(ms, certificate);
-                Reply(Command("netidcertificate", Attr("certificate", ms.ToArray())));
-                return;
-            case "blockidentity":
-            case "unblockidentity":
-                server.Change(Number, a => a.Blocked = name == "blockidentity");
-                Reply("OK");
                 return;
         }
         Reply("ERR");
@@ -423,8 +387,7 @@ public class Session
     {
         if (account.Brivinia != null)
         {
-            BriviniaStructureOf(account.Brivinia, out byte[] preview);
-            return preview;
+            return ((PelsaVo.Brivinia.BriviniaStructure)new XmlSerializer(typeof(PelsaVo.Brivinia.BriviniaStructure)).Deserialize(new MemoryStream(account.Brivinia))).Preview;
         }
         using (Bitmap bmp = new Bitmap(200, 200))
         {
@@ -432,13 +395,6 @@ public class Session
             bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
             return ms.ToArray();
         }
-    }
-
-    private static PelsaVo.Brivinia.BriviniaStructure BriviniaStructureOf(byte[] mtk, out byte[] preview)
-    {
-        PelsaVo.Brivinia.BriviniaStructure structure = (PelsaVo.Brivinia.BriviniaStructure)new XmlSerializer(typeof(PelsaVo.Brivinia.BriviniaStructure)).Deserialize(new MemoryStream(mtk));
-        preview = structure.Preview;
-        return structure;
     }
 
     /// <summary>

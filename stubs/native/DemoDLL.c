@@ -4,10 +4,9 @@
 #include <stdlib.h>
 #include <string.h>
 
-static void *parent;
 static int processing;
 
-int GetParentWindowDLL(void *hwnd) { parent = hwnd; return 1; }
+int GetParentWindowDLL(void *hwnd) { return 1; }
 int StartProcesing(void) { processing = 1; return 1; }
 int StopProcesing(void) { processing = 0; return 1; }
 

@@ -39,7 +39,6 @@ namespace PelsaVo
 			StartListenerThread();
 			wnddispform = new monitform();
 			wnddispform.StartWndProcessing();
-			timer1.Enabled = true;
 			sourcetimer.Enabled = true;
 			servertimer.Enabled = true;
 			pointertimer.Enabled = true;
@@ -53,7 +52,7 @@ namespace PelsaVo
 
 		/// <summary>
 		/// Logs in where identities exist; otherwise offers to create a user, shows the tutorial
-		/// and then the log-in.
+		/// and then the log-in. The update and expiry checks follow the log-in.
 		/// </summary>
 		private void Form1_Shown(object sender, EventArgs e)
 		{
@@ -67,6 +66,7 @@ namespace PelsaVo
 				frt.ShowDialog(this);
 				LogIn();
 			}
+			timer1.Enabled = true;
 		}
 
 		/// <summary>

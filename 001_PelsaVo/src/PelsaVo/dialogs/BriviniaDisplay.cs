@@ -25,7 +25,9 @@ namespace PelsaVo
             get { return preview; }
             set
             {
-                preview = value;
+                // A copy: the image may come from a stream that is closed since, which Mono
+                // does not draw.
+                preview = value == null ? null : new Bitmap(value);
                 points.Clear();
                 Invalidate();
             }
@@ -37,12 +39,6 @@ namespace PelsaVo
         public Point[] GetPoints()
         {
             return points.Count > 0 ? points.ToArray() : null;
-        }
-
-        public void ClearPoints()
-        {
-            points.Clear();
-            Invalidate();
         }
 
         protected override void OnMouseClick(MouseEventArgs e)

@@ -42,7 +42,8 @@ namespace PelsaVo.identity
             ReceiveData();
             DateTime updated = so.CheckUpdateIdentityTime();
             DateTime backup;
-            if (updated != DateTime.MinValue && (!DateTime.TryParse(LastBackupDate, out backup) || updated > backup.AddSeconds(1))) updateid = true;
+            // The backup date is kept to the second, and the copy takes a moment to reach the server.
+            if (updated != DateTime.MinValue && (!DateTime.TryParse(LastBackupDate, out backup) || updated > backup.AddSeconds(2))) updateid = true;
             return true;
         }
 
@@ -71,15 +72,16 @@ namespace PelsaVo.identity
         private void BackupIdentity()
         {
             if (!ConnectedOrConnect()) return;
+            // The copy carries its own backup date, so that it is known again when it is taken
+            // back from the server.
+            string previous = LastBackupDate;
+            LastBackupDate = DateTime.Now.ToString();
             byte[] file = GetIdentityData();
             string mtk = Path.Combine(Path.GetDirectoryName(IdentityPath), IdentityName + ".mtk");
             if (!File.Exists(mtk)) mtk = _BriviniaPath;
             byte[] brivinia = mtk != null && File.Exists(mtk) ? File.ReadAllBytes(mtk) : null;
-            if (_server.BackupData(file, brivinia, new SHA512Managed().ComputeHash(file)))
-            {
-                LastBackupDate = DateTime.Now.ToString();
-                SaveIdentity();
-            }
+            if (_server.BackupData(file, brivinia, new SHA512Managed().ComputeHash(file))) SaveIdentity();
+            else LastBackupDate = previous;
         }
 
         /// <summary>

@@ -401,7 +401,7 @@ namespace PelsaVo.listener
                                 PelsaVo.identity.Identity idtogeted = this._idmanagement.GetIDByName(domain.identitieslist.Text);
                                 if (idtogeted != null)
                                 {
-                                    PelsaVoStructures.PelsaVoLoginData ld = Ldn[domain.loginlist.SelectedIndex].data;
+                                    PelsaVoStructures.PelsaVoLoginData ld = idtogeted.GetLoginDataNames1()[domain.loginlist.SelectedIndex].data;
                                     if (ld != null)
                                     {
                                         if (!ld.CheckDomainExist(servicename))

@@ -83,7 +83,7 @@ namespace PelsaVo.operations
 
                                 Process.Start(startpath + @"update\setup.exe");
 
-                                host.MyClose();
+                                host.BeginInvoke(new MethodInvoker(host.MyClose));
                                 
                             }
 
@@ -103,7 +103,7 @@ namespace PelsaVo.operations
 
                         Process.Start(startpath + @"update\setup.exe");
 
-                        host.MyClose();
+                        host.BeginInvoke(new MethodInvoker(host.MyClose));
                         
                     }
                 }
