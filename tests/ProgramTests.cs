@@ -121,6 +121,7 @@ namespace Brivinia.Tests
                 Answer<Password>(d => { d.passwordtext.Text = "pw1"; d.button1.PerformClick(); });
                 Click(form, "toolStripButton4");
                 Assert.Equal(new[] { "Home" }, form.idmanagement.GetIDNames());
+                Assert.Equal("trial", form.notifyiconstate);
 
                 Answer<NewPassword>(d => { d.passwordtext.Text = "pw2"; d.confirmtext.Text = "pw2"; d.button1.PerformClick(); });
                 Click(form, "changePasswordToolStripMenuItem");

@@ -109,8 +109,9 @@ namespace PelsaVo
 			}
 			if (idmanagement._IdentityList.Count > 0)
 			{
-				notifyiconstate = "trial";
+				// Showing a balloon closes the one before, whose closing clears the state.
 				notifyIcon1.ShowBalloonTip(5000, PelsaVoResourceManager.GetString("_Text_NetIValidation"), PelsaVoResourceManager.GetString("_Text_RegisterPelsaVoNumber"), ToolTipIcon.Info);
+				notifyiconstate = "trial";
 			}
 		}
 
