@@ -33,11 +33,12 @@ namespace PelsaVo
         {
             Label label = new Label();
             label.Text = text;
-            label.AutoSize = true;
-            label.MaximumSize = new Size(this.ClientSize.Width - 24, 0);
+            label.Width = this.ClientSize.Width - 24;
+            // A space measures one line for a text that is set later.
+            label.Height = TextRenderer.MeasureText(text + " ", label.Font, new Size(label.Width, 0), TextFormatFlags.WordBreak).Height;
             label.Location = new Point(12, top);
             this.Controls.Add(label);
-            top += label.PreferredHeight + 4;
+            top += label.Height + 4;
             return label;
         }
 
