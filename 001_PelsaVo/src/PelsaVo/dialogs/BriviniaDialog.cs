@@ -92,7 +92,8 @@ namespace PelsaVo
             button1 = new Button();
             button1.Text = ok;
             button1.DialogResult = DialogResult.OK;
-            button1.Location = new Point(this.ClientSize.Width - (cancel == null ? 87 : 174), top);
+            button1.Width = ButtonWidth(ok);
+            button1.Location = new Point(this.ClientSize.Width - 12 - button1.Width - (cancel == null ? 0 : ButtonWidth(cancel) + 12), top);
             this.Controls.Add(button1);
             this.AcceptButton = button1;
             if (cancel != null)
@@ -100,11 +101,20 @@ namespace PelsaVo
                 button2 = new Button();
                 button2.Text = cancel;
                 button2.DialogResult = DialogResult.Cancel;
-                button2.Location = new Point(this.ClientSize.Width - 87, top);
+                button2.Width = ButtonWidth(cancel);
+                button2.Location = new Point(this.ClientSize.Width - 12 - button2.Width, top);
                 this.Controls.Add(button2);
                 this.CancelButton = button2;
             }
             this.ClientSize = new Size(this.ClientSize.Width, top + button1.Height + 12);
+        }
+
+        /// <summary>
+        /// A button's width: 75 pixels, or wider where its caption needs it.
+        /// </summary>
+        private int ButtonWidth(string text)
+        {
+            return System.Math.Max(75, TextRenderer.MeasureText(text, this.Font).Width + 16);
         }
 
         protected virtual bool CheckInput()
