@@ -24,7 +24,7 @@ namespace Brivinia.Tests
 
             Assert.True(ServerCryptography.VerifySignedDataSHA512RSA(KeysA.ToXmlString(false), cipher, sign));
             byte[] readkey = ServerCryptography.DecryptRSA(envelope, KeysB.ToXmlString(true));
-            Assert.Equal("secret login", Encoding.UTF8.GetString(ServerCryptography.DecryptRijandel(readkey, cipher, 256)).TrimEnd('\0'));
+            Assert.Equal("secret login", Encoding.UTF8.GetString(ServerCryptography.DecryptRijandel(readkey, cipher, 256)));
 
             Assert.False(ServerCryptography.VerifySignedDataSHA512RSA(KeysB.ToXmlString(false), cipher, sign));
             Assert.NotEqual(key, ServerCryptography.DecryptRSA(envelope, KeysA.ToXmlString(true)));

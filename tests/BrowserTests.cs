@@ -54,6 +54,29 @@ namespace Brivinia.Tests
             return form;
         }
 
+        /// <summary>
+        /// A plug-in's domain check sent in one piece, its end marker falling across the
+        /// listener's 1023-byte reads; the listener's answer.
+        /// </summary>
+        private static string CheckDomainSplitAcrossReads(string domain)
+        {
+            PelsaVoStructuresDLL.PelsaVoServerAttribute name = new PelsaVoStructuresDLL.PelsaVoServerAttribute();
+            name.RequestedField = "servicename";
+            name.ReturnField = Encoding.UTF8.GetBytes(domain);
+            PelsaVoStructuresDLL.PelsaVoServerCommand comm = new PelsaVoStructuresDLL.PelsaVoServerCommand();
+            comm.Command = "checkdomain";
+            comm.Attributes = new[] { name };
+            byte[] request = Encoding.ASCII.GetBytes(new string(' ', 1020) + "</EOT>");
+            new ServerOperation().PrepareCommandToSend(comm).CopyTo(request, 0);
+            using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient("127.0.0.1", 909))
+            {
+                client.ReceiveTimeout = 10000;
+                client.GetStream().Write(request, 0, request.Length);
+                byte[] answer = new byte[100];
+                return Encoding.UTF8.GetString(answer, 0, client.GetStream().Read(answer, 0, answer.Length));
+            }
+        }
+
         internal static void Approve()
         {
             Answer<NotifyWindow>(n => n.approvebutton.PerformClick(), n => n.servicelist.Items.Count > 0);
@@ -68,6 +91,7 @@ namespace Brivinia.Tests
                 AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "alice", "secret", "https://example.org/login");
                 Assert.True(Plugin(() => Once(false, b => b.SendDomainExist("example.org"))));
                 Assert.False(Plugin(() => Once(false, b => b.SendDomainExist("other.example"))));
+                Assert.StartsWith("OK", Plugin(() => CheckDomainSplitAcrossReads("example.org")));
 
                 ServerOperation bridge = Connect(true);
                 Approve();
@@ -114,6 +138,17 @@ namespace Brivinia.Tests
                 Assert.Equal("bobby", bridge.GetAttributeValue("nickfield"));
                 bridge.DisconectFromServer();
                 Assert.Equal("nickname", Load(home.IdentityPath, "pw1").GetLoginDataByDomain("app.example").Cast<PelsaVoLoginData>().Single().AdditionalData[0].Name);
+
+                bridge = Connect(true);
+                bridge.NewServerCommand();
+                bridge.AddCommandName("saveadditionaldata");
+                bridge.AddCommandAttribute("servicename", "app.example");
+                bridge.AddCommandAttribute("serviceuid", "app");
+                bridge.AddCommandAttribute("city", "Oslo");
+                Answer<SavingDataRequest>(d => d.button1.PerformClick());
+                Assert.True(Plugin(() => bridge.SendCommand()));
+                Assert.Contains("city:ok", bridge.GetCommandName());
+                bridge.DisconectFromServer();
             }
             finally
             {
@@ -169,6 +204,18 @@ namespace Brivinia.Tests
                 Assert.Equal("https://forum.example/login", work.LoginUrls[0].URL);
                 Assert.False(home.CheckDomainExist("forum.example"));
                 Assert.True(Plugin(() => Once(false, b => b.SendDomainExist("forum.example"))));
+
+                AddLogin(form.idmanagement.GetIDByName("Home"), "example.org", "bob", "other", null);
+                Answer<ChooseLoginType>(d => d.button2.PerformClick());
+                Assert.True(Plugin(() => Once(true, b =>
+                {
+                    b.NewServerCommand();
+                    b.AddCommandName("saveloginurldata");
+                    b.AddCommandAttribute("servicename", "example.org");
+                    b.AddCommandAttribute("loginurl", "https://example.org/login");
+                    return b.SendCommand() && b.GetCommandName() == "ERR";
+                })));
+                Assert.Null(home.LoginUrls);
             }
             finally
             {

@@ -158,6 +158,36 @@ namespace Brivinia.Tests
         }
 
         [Fact]
+        public void StartingListIdentityLoadsWithoutDataFolderAndIsDeletedWithoutOtherFiles()
+        {
+            string folder = TempFolder();
+            MakeIdentity(folder, "Other", "pw1");
+            File.WriteAllText(Path.Combine(folder, "Other/notes.txt"), "not the identity's");
+            Form1 form = Start();
+            try
+            {
+                form._configuration.AddLocation(Path.Combine(folder, "Other"));
+                Directory.Delete(Base + "Data", true);
+                Answer<CreateIdChooser>(d => d.button2.PerformClick());
+                Answer<Password>(d => { d.passwordtext.Text = "pw1"; d.button1.PerformClick(); });
+                form.Show();
+                Pump(() => form.LoggedIn);
+                Assert.Equal(new[] { "Other" }, form.idmanagement.GetIDNames());
+
+                Select(form, "Other", null);
+                AnswerMessage(DialogResult.OK);
+                Click(form, "toolStripButton2");
+                Assert.Null(form.idmanagement.GetIDNames());
+                Assert.False(File.Exists(Path.Combine(folder, "Other/Other.idt")));
+                Assert.True(File.Exists(Path.Combine(folder, "Other/notes.txt")));
+            }
+            finally
+            {
+                Stop(form);
+            }
+        }
+
+        [Fact]
         public void OpenIdtFileStartingListMoveAndSourceTimer()
         {
             string folder = TempFolder();
@@ -178,7 +208,8 @@ namespace Brivinia.Tests
                 Click(form, "addIdentityToToolStripMenuItem");
                 Assert.Contains(otherfolder, form._configuration.confstructure.Locations);
 
-                string target = TempFolder();
+                string target = Path.Combine("/dev/shm", "brivinia-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(target);
                 ((FolderBrowserDialog)Field(form, "folderBrowserDialog3")).SelectedPath = target;
                 AnswerCommonDialog();
                 Click(form, "moveIdentityToolStripMenuItem");
@@ -282,6 +313,11 @@ namespace Brivinia.Tests
                     Answer<AddNewLoginDataFromXml>(d => { d.xmltext.Text = xml; d.button1.PerformClick(); });
                     Click(form, "toolStripButton7");
                 }
+                string shown = null;
+                Answer<AddNewLoginDataFromXml>(d => { d.xmltext.Text = "<Other/>"; d.button1.PerformClick(); });
+                AnswerMessage(DialogResult.OK, text => shown = text);
+                Click(form, "toolStripButton7");
+                Assert.Equal(PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Text_OperationFailed"), shown);
                 Identity home = form.idmanagement.GetIDByName("Home");
                 Assert.Equal(1, home.GetLoginDataCount());
                 Assert.Equal("www", home.GetLoginData(0).ServiceType);

@@ -166,6 +166,34 @@ namespace Brivinia.Tests
         }
 
         [Fact]
+        public void ThreadsWithoutKeysEndAndTheAgentReconnectsAfterItsConnectionIsDropped()
+        {
+            CheckingThread check = new CheckingThread();
+            check.TryConnect();
+            check.workthread.IsBackground = true;
+            Assert.True(check.workthread.Join(5000));
+            check.Disconnect();
+            AgentThread agent = new AgentThread("", "");
+            agent.StartAgent();
+            agent.workthread.IsBackground = true;
+            Assert.True(agent.workthread.Join(5000));
+
+            Form1 form = Program();
+            try
+            {
+                var agents = (System.Collections.Generic.List<PelsaVo.listener.ListenerThread>)Field(form.idmanagement, "_ConnectorsAgents");
+                Pump(() => agents.Count == 1);
+                agents[0].CloseSocket();
+                Pump(() => agents.Count == 2);
+                Assert.Equal(2, agents.Count);
+            }
+            finally
+            {
+                Close(form);
+            }
+        }
+
+        [Fact]
         public void FormInputElementsMatchLowerCaseTypesAndChangeEveryElementOfAName()
         {
             FormInputElements page = new FormInputElements();

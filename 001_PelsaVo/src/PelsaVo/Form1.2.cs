@@ -215,7 +215,7 @@ namespace PelsaVo
 			}
 			catch
 			{
-				MessageBox.Show(this,PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Text_YouMustSelectItem"),PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Caption_NoItemSelected"),MessageBoxButtons.OK,MessageBoxIcon.Warning);
+				MessageBox.Show(this,PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Text_OperationFailed"),PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Caption_Error"));
 			}
 		}
 		private void CopyStringToClipboard(bool islogin)
@@ -238,6 +238,7 @@ namespace PelsaVo
 			}
 			catch
 			{
+				MessageBox.Show(this,PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Text_OperationFailed"),PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Caption_Error"));
 			}
 		}
 		private void ClearClipboard()
@@ -333,6 +334,7 @@ namespace PelsaVo
 				}
 				catch
 				{
+					MessageBox.Show(this,PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Text_OperationFailed"),PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Caption_Error"));
 				}
 			}
 		}
@@ -354,6 +356,7 @@ namespace PelsaVo
 				}
 				catch
 				{
+					MessageBox.Show(this,PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Text_OperationFailed"),PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Caption_Error"));
 				}
 			}
 		}
@@ -534,6 +537,10 @@ namespace PelsaVo
 			else
 			{
 				MyHideWindow();
+				if(e.CloseReason==CloseReason.UserClosing)
+				{
+					e.Cancel=true;
+				}
 			}
 		}
 		private void notifyIcon1_MouseDoubleClick(object sender,MouseEventArgs e)

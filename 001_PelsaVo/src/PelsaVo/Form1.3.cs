@@ -244,7 +244,7 @@ namespace PelsaVo
             }
             catch
             {
-
+                MessageBox.Show(this, PelsaVoResourceManager.GetString("_Text_OperationFailed"), PelsaVoResourceManager.GetString("_Caption_Error"));
             }
         }
         private void addIdentityToToolStripMenuItem_Click(object sender, EventArgs e)
@@ -428,7 +428,7 @@ namespace PelsaVo
                                     // SelectedPath\IdentityName. For example, with
                                     // "D:\ids\Home\Home.idt" and target "E:\safe", "D:\ids\Home"
                                     // becomes "E:\safe\Home".
-                                    Directory.Move(identity.IdentityPath.Substring(0, ppos), 
+                                    Microsoft.VisualBasic.FileIO.FileSystem.MoveDirectory(identity.IdentityPath.Substring(0, ppos), 
                                         this.folderBrowserDialog3.SelectedPath + "\\" + identity.IdentityName);
                                     _configuration.ChangeLocation(identity.IdentityPath.Substring(0, ppos),
                                         this.folderBrowserDialog3.SelectedPath + "\\" + identity.IdentityName);
@@ -471,8 +471,11 @@ namespace PelsaVo
                     PelsaVoStructures.PelsaVoLoginData ldata = 
                         (PelsaVoStructures.PelsaVoLoginData)this.logdatadatalistview.SelectedItems[0].Tag;
 
-                    // Only the first URL is opened, and only when it contains neither "[" nor "]".
-                    if (ldata.LoginUrls != null && ldata.LoginUrls[0].URL.IndexOf("[") == -1 && ldata.LoginUrls[0].URL.IndexOf("]") == -1)
+                    // Only the first URL is opened, and only when it contains neither "[" nor "]" and
+                    // is a web address, so that no program or file named in the data is started.
+                    Uri address;
+                    if (ldata.LoginUrls != null && ldata.LoginUrls[0].URL.IndexOf("[") == -1 && ldata.LoginUrls[0].URL.IndexOf("]") == -1
+                        && Uri.TryCreate(ldata.LoginUrls[0].URL, UriKind.Absolute, out address) && (address.Scheme == Uri.UriSchemeHttp || address.Scheme == Uri.UriSchemeHttps))
                     {
                         try
                         {

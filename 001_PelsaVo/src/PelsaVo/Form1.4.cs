@@ -184,10 +184,8 @@ namespace PelsaVo
 														
 															this.Cursor = System.Windows.Forms.Cursors.WaitCursor;
 															FileStream fout1 = null;
-															// Each file write swallows its own exception, so a
-															// failed .mtk write does not stop the .idt write,
-															// and the method still returns without any failure
-															// message.
+															// A failed write closes its file and goes on to the
+															// failure message at the end.
 															try {
 																fout1 = new FileStream(this.folderBrowserDialog1.SelectedPath+@"\"+dir+ ".mtk", FileMode.Create, FileAccess.ReadWrite);
 																fout1.Write(result_data[0].ReturnField, 0, result_data[0].ReturnField.Length);
@@ -196,6 +194,7 @@ namespace PelsaVo
 																if(fout1!=null) {
 																	fout1.Close();
 																}
+																throw;
 															}
 															FileStream fout2 = null;
 															try {
@@ -206,13 +205,14 @@ namespace PelsaVo
 																if(fout2!=null) {
 																	fout2.Close();
 																}
+																throw;
 															}
 
 															this.Cursor = System.Windows.Forms.Cursors.Arrow;
 
-															// Reached after the save attempt whatever the writes
-															// did. If the folder dialog is cancelled, control
-															// instead falls through to the failure message.
+															// Reached when both files were written. If the folder
+															// dialog is cancelled, control instead falls through
+															// to the failure message.
 															return;
 														}
 													}	
@@ -294,7 +294,9 @@ namespace PelsaVo
 					}
 				}
 
-			} catch {}
+			} catch {
+				MessageBox.Show(this,   PelsaVoResourceManager.GetString("_Text_OperationFailed"),   PelsaVoResourceManager.GetString("_Caption_Error"));
+			}
 		}
 
 		private void tryLoginAgainToolStripMenuItem_Click(object sender, System.EventArgs e)

@@ -378,9 +378,10 @@ namespace PelsaVo
 		PelsaVoStructures.PelsaVoPersonalData npd = id.GetPersonalData();
 		picity.Text = npd.City;
 		picountry.Text = npd.Country;
-		if(npd.DateOfBirth != "" && npd.DateOfBirth != null)
+		DateTime dateofbirth;
+		if(npd.DateOfBirth != "" && npd.DateOfBirth != null && DateTime.TryParse(npd.DateOfBirth, out dateofbirth))
 		{
-			pidateofbirth.Value = DateTime.Parse(npd.DateOfBirth);
+			pidateofbirth.Value = dateofbirth;
 		}
 		pifirstname.Text = npd.FirstName;
 		pilastname.Text = npd.LastName;
@@ -707,7 +708,16 @@ namespace PelsaVo
 				settings.DtdProcessing = DtdProcessing.Ignore;
 				settings.XmlResolver = null;
 				System.Xml.Serialization.XmlSerializer xs = new System.Xml.Serialization.XmlSerializer(typeof(PelsaVoStructures.PelsaVoCommand));
-				PelsaVoStructures.PelsaVoCommand xml = (PelsaVoStructures.PelsaVoCommand)xs.Deserialize(XmlReader.Create(reader, settings));
+				PelsaVoStructures.PelsaVoCommand xml;
+				try
+				{
+					xml = (PelsaVoStructures.PelsaVoCommand)xs.Deserialize(XmlReader.Create(reader, settings));
+				}
+				catch(InvalidOperationException)
+				{
+					MessageBox.Show(this,PelsaVoResourceManager.GetString("_Text_OperationFailed"),PelsaVoResourceManager.GetString("_Caption_Error"));
+					return;
+				}
 				string servicename = idmanagement.GetValueByName(xml.Attributes,"servicename");
 				string servicetype = idmanagement.GetValueByName(xml.Attributes,"servicetype");
 				string username = idmanagement.GetValueByName(xml.Attributes,"username");

@@ -41,8 +41,8 @@ namespace PelsaVo
             // folder is never refilled.
             if (!System.IO.Directory.Exists(filelocationpath))
             {
-                // Any failure, including a missing help.zip, is swallowed, and the folder stays
-                // created, so a later run will not retry extraction.
+                // Any failure, including a missing help.zip, is swallowed, and the created folder
+                // is removed again, so a later run retries the extraction.
                 try
                 {
                     System.IO.Directory.CreateDirectory(filelocationpath);
@@ -53,6 +53,13 @@ namespace PelsaVo
                 }
                 catch
                 {
+                    try
+                    {
+                        System.IO.Directory.Delete(filelocationpath, true);
+                    }
+                    catch
+                    {
+                    }
                 }
             }
         }

@@ -93,8 +93,9 @@ namespace netidconnectionbridge
             ICryptoTransform encryptor = aesAlg.CreateDecryptor(Rijkey, Rijiv);
             MemoryStream msEncrypt = new MemoryStream(todecrypt);
             CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Read);
-            cipher = new byte[todecrypt.Length];
-            csEncrypt.Read(cipher, 0, cipher.Length);
+            MemoryStream msPlain = new MemoryStream();
+            csEncrypt.CopyTo(msPlain);
+            cipher = msPlain.ToArray();
             return cipher;
         }
         public static byte[] SignDataSHA512RSA(string key, byte[] data)

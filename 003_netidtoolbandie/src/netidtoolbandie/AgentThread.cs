@@ -87,10 +87,10 @@ namespace netidtoolbandie {
             isactive = true;
             byte[] bp = null;
             while (true) {
-                // If either key is empty or null this spins forever at full CPU, since nothing in
-                // the loop changes the keys.
+                // Without both keys there is nothing to connect with, and nothing in the loop
+                // changes them: the thread ends.
                 if (_PublicKey == "" || _PrivateKey == "" || _PublicKey == null || _PrivateKey == null)
-                    continue;
+                    break;
 
                 // A fresh ServerOperation per pass, so Disconnect only reaches the one made last.
                 sop = new ServerOperation(_PublicKey, _PrivateKey);

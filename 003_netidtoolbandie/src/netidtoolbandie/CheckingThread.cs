@@ -56,7 +56,7 @@ namespace netidtoolbandie {
         /// Завершение потока.
         /// </summary>
         public void Disconnect() {
-            while (sop.isconnected())
+            while (sop != null && sop.isconnected())
                 sop.Disconect();
             if (workthread != null) {
                 workthread.Join(150);
@@ -71,10 +71,10 @@ namespace netidtoolbandie {
         public void StartWorkerThread() {
             byte[] bp = null;
             while (true) {
-                // With an empty or null key this loop spins without end, as the keys never change
-                // here.
+                // Without both keys there is nothing to connect with, and the keys never change
+                // here: the thread ends.
                 if (_PublicKey == "" || _PrivateKey == "" || _PublicKey == null || _PrivateKey == null)
-                    continue;
+                    break;
 
                 sop = new ServerOperation(_PublicKey, _PrivateKey);
                 try {

@@ -91,7 +91,15 @@ namespace netidtoolbandie
 				Socket tempSocket = 
 					new Socket(ipe.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 
-				tempSocket.Connect(ipe);
+				try
+				{
+					tempSocket.Connect(ipe);
+				}
+				catch
+				{
+					tempSocket.Close();
+					continue;
+				}
 
 				if(tempSocket.Connected)
 				{
@@ -191,53 +199,25 @@ namespace netidtoolbandie
 						{
 
 							result = this._worksocket.Receive(buff,buff.Length,SocketFlags.None);
-							stringbuff="";
-							stringbuff = Encoding.UTF8.GetString(buff,0,result);
+							// zatvorena konekcija, marker vise ne moze stici
+							if(result==0)
+							{
+								return null;
+							}
+							read+=result;
+							temp = result_recived==null ? new byte[0] : result_recived;
+							result_recived = new byte[temp.Length+result];
+							temp.CopyTo(result_recived,0);
+							Array.Copy(buff,0,result_recived,temp.Length,result);
+							// marker moze biti podeljen izmedju dva prijema, trazi ga i u kraju prethodnog
+							int from = Math.Max(0,temp.Length-5);
+							stringbuff = Encoding.ASCII.GetString(result_recived,from,result_recived.Length-from);
 							if(stringbuff.IndexOf("</EOT>")>-1)
 							{
 								isEOT = true;
-							}
-							read+=result;
-							if(result_recived==null)
-							{
-								if(isEOT)
-								{
-									result_recived = new byte[result-6];
-								}
-								else
-								{
-									result_recived = new byte[result];
-								}
-								for(int i=0;i<result_recived.Length;i++)
-								{
-									result_recived[i] = buff[i];
-								}
-
-							}
-							else
-							{
 								temp = result_recived;
-								if(isEOT)
-								{
-									result_recived = new byte[temp.Length+result-6];
-									temp.CopyTo(result_recived,0);
-									for(int i=0;i<(result-6);i++)
-									{
-										result_recived[temp.Length+i] = buff[i];
-									}
-
-								}
-								else
-								{
-									result_recived = new byte[temp.Length+result];
-									temp.CopyTo(result_recived,0);
-
-									for(int i=0;i<result;i++)
-									{
-										result_recived[temp.Length+i] = buff[i];
-									}
-
-								}
+								result_recived = new byte[from+stringbuff.IndexOf("</EOT>")];
+								Array.Copy(temp,result_recived,result_recived.Length);
 							}
 							
 						}
@@ -277,7 +257,7 @@ namespace netidtoolbandie
 				xmlse.Serialize(tw,comm);
 				tw.Close();
 
-				return ms.GetBuffer();
+				return ms.ToArray();
 
 			}
 			catch
@@ -298,9 +278,9 @@ namespace netidtoolbandie
 
 			if (comm.Data!=null && comm.Data.Length>0)
 			{
-				if(comm.Envelope.Data == null || comm.Envelope.Data.Length==0)
+				if((comm.Envelope.Data == null || comm.Envelope.Data.Length==0) && (_ServerPublicKey==null || _ServerPublicKey==""))
 				{
-					// ukoliko nema envelope, paket nije kriptovan
+					// ukoliko nema envelope pre razmene kljuceva, paket nije kriptovan
 					return ParseCommand(comm.Data);
 				}
 				else
@@ -475,7 +455,7 @@ namespace netidtoolbandie
 				xmlse.Serialize(tw,to);
 				tw.Close();
 
-				return ms.GetBuffer();
+				return ms.ToArray();
 
 			}
 			else return null;
@@ -529,7 +509,7 @@ namespace netidtoolbandie
 				tw.Close();
 
 				PelsaVoTransport data = new PelsaVoTransport();
-				data.Data = ms.GetBuffer();
+				data.Data = ms.ToArray();
 				
 				XmlSerializer xmlse2 = new XmlSerializer(typeof(PelsaVoTransport));
 				MemoryStream ms2 = new MemoryStream();
@@ -537,7 +517,7 @@ namespace netidtoolbandie
 				xmlse2.Serialize(tw2,data);
 				tw2.Close();
 
-				byte[] comm_to_send = ms2.GetBuffer();
+				byte[] comm_to_send = ms2.ToArray();
 
 				if(comm_to_send!=null)
 				{
@@ -578,7 +558,7 @@ namespace netidtoolbandie
 								}
 								
 							}
-							return true;
+							return false;
 						}
 					}
 				}

@@ -54,7 +54,9 @@ namespace PelsaVo.Brivinia
             bmp = ResizePicture((Bitmap)img, nNewWidth, nNewHeight, true);
 
 
+            Bitmap resized = bmp;
             bmp = Crop(bmp);
+            resized.Dispose();
             Preview = bmp;
 
             MemoryStream str = new MemoryStream();
@@ -73,8 +75,8 @@ namespace PelsaVo.Brivinia
         }
 
         /// <summary>
-        /// FileMode.Create overwrites an existing file. Any failure is swallowed, so the caller
-        /// gets no signal when the save does not happen.
+        /// FileMode.Create overwrites an existing file. A failure closes the file and is thrown on
+        /// to the caller.
         /// </summary>
         public void SaveStructure(string filename)
         {
@@ -91,6 +93,7 @@ namespace PelsaVo.Brivinia
             catch
             {
                 if (fs != null) fs.Close();
+                throw;
             }
 
         }
@@ -105,7 +108,7 @@ namespace PelsaVo.Brivinia
             FileStream fs = null;
             try
             {
-                fs = new FileStream(filename, FileMode.Open, FileAccess.ReadWrite);
+                fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
                 System.IO.TextReader reader = new System.IO.StreamReader(fs);
                 Structure = (BriviniaStructure)xmlserializer.Deserialize(reader);
                 reader.Close();
@@ -114,7 +117,7 @@ namespace PelsaVo.Brivinia
                 if (Structure != null)
                 {
                     MemoryStream str = new MemoryStream(Structure.Preview);
-                    Preview = Image.FromStream(str);
+                    Preview = new Bitmap(Image.FromStream(str));
                     if (Preview != null) str.Close();
                 }
             }
@@ -263,6 +266,7 @@ namespace PelsaVo.Brivinia
                 }
             }
 
+            bmSource.Dispose();
             return b;
         }
 
@@ -335,6 +339,7 @@ namespace PelsaVo.Brivinia
                 }
             }
 
+            bmSource.Dispose();
             return b;
         }
 

@@ -74,7 +74,7 @@ namespace PelsaVo.Configuration
             {
                 // Only direct subfolders of Data are searched, not Data itself or deeper levels.
                 DirectoryInfo current = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory + @"Data\");
-                DirectoryInfo[] deepers = current.GetDirectories();
+                DirectoryInfo[] deepers = current.Exists ? current.GetDirectories() : new DirectoryInfo[0];
                 foreach (DirectoryInfo dir in deepers)
                 {
                     FileInfo[] data = dir.GetFiles("*.idt");
@@ -115,12 +115,12 @@ namespace PelsaVo.Configuration
             FileStream fStream = null;
             try
             {
-                // FileMode.Create truncates an existing pelsavo.ncf, so a failed serialize can leave
-                // it empty or partial.
+                // The list is serialized before FileMode.Create truncates an existing pelsavo.ncf, so
+                // a failed serialize leaves the file as it was.
+                MemoryStream serialized = new MemoryStream();
+                x.Serialize(new StreamWriter(serialized) { AutoFlush = true }, this.confstructure);
                 fStream = new FileStream(AppDomain.CurrentDomain.BaseDirectory + @"pelsavo.ncf", FileMode.Create, FileAccess.ReadWrite);
-                TextWriter tw = new StreamWriter(fStream);
-                x.Serialize(tw, this.confstructure);
-                tw.Close();
+                fStream.Write(serialized.ToArray(), 0, (int)serialized.Length);
                 fStream.Close();
             }
             catch

@@ -404,21 +404,26 @@ namespace PelsaVo.identity
             System.GC.Collect();
         }
         /// <summary>
-        /// Deletes the whole folder that holds the identity file, recursively. Any failure is
-        /// swallowed, so if the delete throws, the identity stays in the list even though
-        /// IDFinalize has already run.
+        /// Deletes the identity's own files (its .idt, .mtk and .acf files and its other-data
+        /// files), then its folder when nothing else is left in it. The identity leaves the list
+        /// before the files go, so a failed delete, which is swallowed, leaves no finalized
+        /// identity in the list.
         /// </summary>
         public void DeleteIdentity(Identity id)
         {
             try
             {
                 string path = id.IdentityPath;
+                string folder = Path.GetDirectoryName(path);
+                ArrayList otherfiles = new ArrayList(id.GetOtherDataFiles());
                 id.IDFinalize();
-
-                Directory.Delete(Path.GetDirectoryName(path), true);
                 _IdentityList.Remove(id);
 
-
+                foreach (PelsaVoStructures.PelsaVoOtherDataFileList entry in otherfiles) File.Delete(Path.Combine(folder, entry.FileName + ".dat"));
+                File.Delete(path);
+                File.Delete(Path.Combine(folder, id.IdentityName + ".mtk"));
+                File.Delete(Path.Combine(folder, id.IdentityName + ".acf"));
+                if (Directory.GetFileSystemEntries(folder).Length == 0) Directory.Delete(folder);
             }
             catch
             {
@@ -448,7 +453,8 @@ namespace PelsaVo.identity
         }
         /// <summary>
         /// Reads every *.idt file one level below Data\ next to the executable, then each folder
-        /// listed in the configuration. Any exception stops the whole scan without a message.
+        /// listed in the configuration. A missing Data\ or a folder that cannot be read is
+        /// passed over, and the scan goes on with the rest.
         /// </summary>
         public void LoadIdentities(byte[] password)
         {
@@ -456,29 +462,41 @@ namespace PelsaVo.identity
             try
             {
                 DirectoryInfo di = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory + "Data\\");
-                foreach (System.IO.DirectoryInfo dp in di.GetDirectories())
+                foreach (System.IO.DirectoryInfo dp in di.Exists ? di.GetDirectories() : new DirectoryInfo[0])
                 {
-                    foreach (System.IO.FileInfo fl in dp.GetFiles("*.idt"))
+                    try
                     {
-                        Identity id = new Identity();
-                        id.host = host;
-                        id.IdentityPath = fl.FullName;
-                        if (id.LoadIdentity(password, BriviniaPath, null))
+                        foreach (System.IO.FileInfo fl in dp.GetFiles("*.idt"))
                         {
-                            _IdentityList.Add(id);
-                        }
-                        else
-                        {
-                            id = null;
-                        }
+                            Identity id = new Identity();
+                            id.host = host;
+                            id.IdentityPath = fl.FullName;
+                            if (id.LoadIdentity(password, BriviniaPath, null))
+                            {
+                                _IdentityList.Add(id);
+                            }
+                            else
+                            {
+                                id = null;
+                            }
 
+                        }
+                    }
+                    catch
+                    {
                     }
                 }
 
                 //Проверка наличии в идентификаторов в каталогах параметров программы
                 foreach (string location in host._configuration.confstructure.Locations)
                 {
-                    LoadIdentity(password, location);
+                    try
+                    {
+                        LoadIdentity(password, location);
+                    }
+                    catch
+                    {
+                    }
                 }
 
             }

@@ -90,24 +90,17 @@ namespace PelsaVo.listener
                {
                    int rec = this._worksocket.Receive(buffer, buffer.Length, SocketFlags.None);
                    if (rec == 0) return false;
-                   string iceu = Encoding.UTF8.GetString(buffer);
-                   if (rec < buffer.Length && iceu.IndexOf("</EOT>") > -1)
+                   byte[] olddata = data ?? new byte[0];
+                   data = new byte[olddata.Length + rec];
+                   olddata.CopyTo(data, 0);
+                   for (int i = 0; i < rec; i++) data[olddata.Length + i] = buffer[i];
+                   // the marker may be split between two reads: look for it from the end of the data before
+                   int from = Math.Max(0, olddata.Length - 5);
+                   string iceu = Encoding.ASCII.GetString(data, from, data.Length - from);
+                   if (iceu.IndexOf("</EOT>") > -1)
                    {
                        finished = true;
-                   }
-                   int length = finished ? rec - 6 : rec;
-
-                   if (data == null)
-                   {
-                       data = new byte[length];
-                       for (int i = 0; i < data.Length; i++) data[i] = buffer[i];
-                   }
-                   else
-                   {
-                       byte[] oldbuffer = data;
-                       data = new byte[oldbuffer.Length + length];
-                       oldbuffer.CopyTo(data, 0);
-                       for (int i = 0; i < length; i++) data[oldbuffer.Length + i] = buffer[i];
+                       Array.Resize(ref data, from + iceu.IndexOf("</EOT>"));
                    }
                    size = size + rec;
                } while (!finished && size < 10240000); //posible fix to security issue letting endless data be applied to the client memory
@@ -244,7 +237,7 @@ namespace PelsaVo.listener
             string servicename = null;
             string loginurl = null;
             ArrayList attributes = new ArrayList();
-            if (comm.Attributes.Length > 0 && comm.Attributes != null)
+            if (comm.Attributes != null && comm.Attributes.Length > 0)
             {
                 for (int i = 0; i < comm.Attributes.Length; i++)
                 {
@@ -312,9 +305,15 @@ namespace PelsaVo.listener
                                         }
                                     }
                                 }
+                                type.Dispose();
                             }
                         }
                         else ld = (PelsaVoStructures.PelsaVoLoginData)list[0];
+                        if (ld == null)
+                        {
+                            SendData(Encoding.UTF8.GetBytes("ERR"));
+                            return true;
+                        }
                         bool isnew = false;
                         PelsaVoStructures.PelsaVoLoginURL lurl = this.GetLoginUrlData(loginurl, ld);
                         if (lurl == null)
@@ -483,7 +482,7 @@ namespace PelsaVo.listener
         {
             string servicename = null;
             string servicetype = null;
-            if (comm.Attributes.Length > 0 && comm.Attributes != null)
+            if (comm.Attributes != null && comm.Attributes.Length > 0)
             {
                 for (int i = 0; i < comm.Attributes.Length; i++)
                 {
@@ -513,7 +512,7 @@ namespace PelsaVo.listener
         {
             string servicetype = "";
             ArrayList arrattr = new ArrayList();
-            if (comm.Attributes.Length > 0 && comm.Attributes != null)
+            if (comm.Attributes != null && comm.Attributes.Length > 0)
             {
                 for (int i = 0; i < comm.Attributes.Length; i++)
                 {
@@ -565,7 +564,7 @@ namespace PelsaVo.listener
             string loginurl = null;
             string textfields = "";
             string passfields = "";
-            if (comm.Attributes.Length > 0 && comm.Attributes != null)
+            if (comm.Attributes != null && comm.Attributes.Length > 0)
             {
                 for (int i = 0; i < comm.Attributes.Length; i++)
                 {
@@ -702,7 +701,7 @@ namespace PelsaVo.listener
                 string saveresponse = "";
                 for (int i = 0; i < comm.Attributes.Length; i++)
                 {
-                    PelsaVoStructures.PelsaVoAdditionalData truedata = GetProperlyAdditionalData(comm.Attributes[i].RequestedField);
+                    PelsaVoStructures.PelsaVoAdditionalData truedata = GetProperlyAdditionalData(ld, comm.Attributes[i].RequestedField);
                     if (comm.Attributes[i].ReturnField != null && comm.Attributes[i].ReturnField.Length > 0 )
                     {
                         if (truedata.Name == null || truedata.Name == "")
@@ -774,7 +773,7 @@ namespace PelsaVo.listener
                 for (int i = 0; i < comm.Attributes.Length; i++)
                 {
                     PelsaVoStructures.PelsaVoServerAttribute aaer = new PelsaVoStructures.PelsaVoServerAttribute();
-                    PelsaVoStructures.PelsaVoAdditionalData gaert = GetProperlyAdditionalData(comm.Attributes[i].RequestedField);
+                    PelsaVoStructures.PelsaVoAdditionalData gaert = GetProperlyAdditionalData(_loggedindata, comm.Attributes[i].RequestedField);
                     if (gaert.Name != null)
                     {
                         aaer.RequestedField = Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
@@ -805,15 +804,15 @@ namespace PelsaVo.listener
         }
 
         //take additional attribute from logindata structure
-        private PelsaVoStructures.PelsaVoAdditionalData GetProperlyAdditionalData(string attrname)
+        private PelsaVoStructures.PelsaVoAdditionalData GetProperlyAdditionalData(PelsaVoStructures.PelsaVoLoginData ldata, string attrname)
         {
-            if (_loggedindata.AdditionalData != null)
+            if (ldata.AdditionalData != null)
             {
-                for (int i = 0; i < _loggedindata.AdditionalData.Length; i++)
+                for (int i = 0; i < ldata.AdditionalData.Length; i++)
                 {
-                    if (_loggedindata.AdditionalData[i].Name == attrname)
+                    if (ldata.AdditionalData[i].Name == attrname)
                     {
-                        PelsaVoStructures.PelsaVoAdditionalData dev = _loggedindata.AdditionalData[i];
+                        PelsaVoStructures.PelsaVoAdditionalData dev = ldata.AdditionalData[i];
                         return dev;
                     }
                 }
@@ -931,7 +930,7 @@ namespace PelsaVo.listener
         {
             string servicetype = null;
             ArrayList arrattr = new ArrayList();
-            if (comm.Attributes.Length > 0 && comm.Attributes != null)
+            if (comm.Attributes != null && comm.Attributes.Length > 0)
             {
                 for (int i = 0; i < comm.Attributes.Length; i++)
                 {
@@ -1026,8 +1025,8 @@ namespace PelsaVo.listener
                             PelsaVoStructures.PelsaVoServerCommand tlc = new PelsaVoStructures.PelsaVoServerCommand();
                             tlc.Command = "getloginfromurl";
                             tlc.Attributes = tData;
-                            this.ServiceRequest = new PelsaVoStructures.PelsaVoServiceRequest();
                             string tr = this.ServiceRequest.ServiceName;
+                            this.ServiceRequest = new PelsaVoStructures.PelsaVoServiceRequest();
                             this.ServiceRequest.ServiceName = tr;
                             this.logincommand = tlc;
                             byte[] rest = this.PreparePelsaVoServerCommand(this.logincommand);
@@ -1050,8 +1049,8 @@ namespace PelsaVo.listener
                             PelsaVoStructures.PelsaVoServerCommand tlc = new PelsaVoStructures.PelsaVoServerCommand();
                             tlc.Command = "getloginfromurl";
                             tlc.Attributes = tData;
-                            this.ServiceRequest = new PelsaVoStructures.PelsaVoServiceRequest();
                             string tr = this.ServiceRequest.ServiceName;
+                            this.ServiceRequest = new PelsaVoStructures.PelsaVoServiceRequest();
                             this.ServiceRequest.ServiceName = tr;
                             this.logincommand = tlc;
                             byte[] rest = this.PreparePelsaVoServerCommand(this.logincommand);
@@ -1065,7 +1064,7 @@ namespace PelsaVo.listener
                         }
                     }
             }
-            catch { }
+            catch { SendData(Encoding.UTF8.GetBytes("ERR")); }
         }
 
         //the login data whose login and password were sent is the logged-in service's, whose additional data is read and saved
@@ -1164,7 +1163,7 @@ namespace PelsaVo.listener
                 TextWriter writer = new StreamWriter(mstream);
                 serializer.Serialize(writer, comm);
                 writer.Close();
-                SendData(mstream.GetBuffer());
+                SendData(mstream.ToArray());
                 return true;
               }
             }
@@ -1184,7 +1183,7 @@ namespace PelsaVo.listener
             TextWriter writer = new StreamWriter(Stream);
             serializer.Serialize(writer, comm);
             writer.Close();
-            return Stream.GetBuffer();
+            return Stream.ToArray();
         }
         catch
         {}
@@ -1210,11 +1209,10 @@ namespace PelsaVo.listener
             try
             {
 
-                if (req.Sign.Sign != null && req.Sign.Sign.Length > 0)
-                {
-                    if (!PelsaVo.server.ServerCryptography.VerifySignedDataSHA512RSA(_ServerPublicKey, req.Data, req.Sign.Sign))
-                        return null;
-                }
+                if (req.Sign.Sign == null || req.Sign.Sign.Length == 0)
+                    return null;
+                if (!PelsaVo.server.ServerCryptography.VerifySignedDataSHA512RSA(_ServerPublicKey, req.Data, req.Sign.Sign))
+                    return null;
                 byte[] enckey = null;
                 byte[] data = null;
                 //descript key and init vector
@@ -1330,7 +1328,7 @@ namespace PelsaVo.listener
           TextWriter writer = new StreamWriter(Stream);
           serializer.Serialize(writer, tr);
           writer.Close();
-          return Stream.GetBuffer();
+          return Stream.ToArray();
         }
         return null;
     }

@@ -122,6 +122,7 @@ namespace PelsaVo.listener
             }
             catch
             {
+                _isrunning = false;
             }
         }
     }

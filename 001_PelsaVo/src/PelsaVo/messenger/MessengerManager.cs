@@ -29,14 +29,13 @@ namespace PelsaVo.messenger
 		{
             try
             {
-                // A new ServerOperation replaces the shared field on each call, even when no
-                // thread is started.
-                sop = new ServerOperation();
-                sop.GenerateKeys();
-                // The running flag is set by the worker itself, so two quick calls can both see
-                // false and start two threads.
+                // The running flag is set before the worker starts, so a second call while it
+                // works starts no other thread and leaves its ServerOperation alone.
                 if (running == false)
                 {
+                    running = true;
+                    sop = new ServerOperation();
+                    sop.GenerateKeys();
                     _workthread = new Thread(new ThreadStart(Perform));
                     _workthread.CurrentCulture = new System.Globalization.CultureInfo(BriviniaUiCulture.GetCutlure(), true);
                     _workthread.CurrentUICulture = new System.Globalization.CultureInfo(BriviniaUiCulture.GetCutlure(), true);
@@ -70,9 +69,9 @@ namespace PelsaVo.messenger
                                 {
                                     // Now sign in.
                                     messenger.Signin(0, sop.GetAttributeValue(0), sop.GetAttributeValue(1));
-                                    sop.DisconectFromServer();
                                 }
                             }
+                            sop.DisconectFromServer();
                         }
                     }
                     catch 

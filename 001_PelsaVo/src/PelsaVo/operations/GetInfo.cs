@@ -51,7 +51,7 @@ namespace PelsaVo.operations
 				if (cpuInfo == String.Empty)
 				{
 					// only return cpuInfo from first CPU
-					cpuInfo = mo.Properties["ProcessorId"].Value.ToString();
+					cpuInfo = Convert.ToString(mo.Properties["ProcessorId"].Value);
 				}
 			}
 			return cpuInfo;

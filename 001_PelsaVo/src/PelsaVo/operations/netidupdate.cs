@@ -70,7 +70,7 @@ namespace PelsaVo.operations
                                 ufile.Write(UpdateData, 0, UpdateData.Length);
                                 ufile.Close();
                             }
-                            catch { ufile.Close(); File.Delete(startpath + "newver.zip"); }
+                            catch { if (ufile != null) ufile.Close(); File.Delete(startpath + "newver.zip"); return; }
 
                             //Control
                             Update frm = new Update();
@@ -137,7 +137,7 @@ namespace PelsaVo.operations
                                 ufile.Write(Update, 0, Update.Length);
                                 ufile.Close();
                             }
-                            catch { ufile.Close(); File.Delete(startpath + "newver.zip"); }
+                            catch { if (ufile != null) ufile.Close(); File.Delete(startpath + "newver.zip"); return false; }
 
                             return true;
                            

@@ -35,6 +35,8 @@ namespace PelsaVo.server
 
         // Server request data
         private PelsaVoStructures.PelsaVoTransport rectransport = null;
+        // Bytes received after the end of the last message: the start of the next one
+        private byte[] pending = null;
 
         // it was failed to reach request
         public bool threadcounterfailed = false;
@@ -99,6 +101,7 @@ namespace PelsaVo.server
             Sending = false;
             isloggedin = false;
             receivethread = null;
+            pending = null;
             _ServerPublicKey = "";
             // Nofify UI that we are disconnected
             if (hostid != null)
@@ -343,14 +346,16 @@ namespace PelsaVo.server
                 {
                     int i;
                     int _i = 0;
-                    byte[] tmp = null;
+                    // Start with what came after the marker of the message before
+                    byte[] tmp = this.pending ?? new byte[0];
+                    this.pending = null;
                     byte[] bytes = new byte[1023];
-                    bool endoftransport = false;
+                    int endoftransport = Encoding.ASCII.GetString(tmp).IndexOf("</EOT>");
                     // Count the time for retrieving the answer
                     DateTime timestart = DateTime.MinValue;
                     string dummystr = "";
                     // Receive the data
-                    do
+                    while (endoftransport < 0 && _i < 10240000)
                     {
                         i = this._worksocket.Receive(bytes, bytes.Length, SocketFlags.None);
                         if (i < 1)
@@ -386,49 +391,26 @@ namespace PelsaVo.server
                             Int32 iii = Encoding.UTF8.GetBytes(dummystr, 0, dummystr.Length, bytes, 0);
                             i = iii;
                         }
-                        if (dummystr.IndexOf("</EOT>") > -1)
-                        {
-                            endoftransport = true;
-                        }
                         _i += i;
-                        if (tmp == null)
+                        byte[] oldtmp = tmp;
+                        tmp = new byte[oldtmp.Length + i];
+                        oldtmp.CopyTo(tmp, 0);
+                        Array.Copy(bytes, 0, tmp, oldtmp.Length, i);
+                        // The marker may be split between two reads: look for it from the end of the data before
+                        int from = Math.Max(0, oldtmp.Length - 5);
+                        endoftransport = Encoding.ASCII.GetString(tmp, from, tmp.Length - from).IndexOf("</EOT>");
+                        if (endoftransport > -1) endoftransport += from;
+                    }
+                    if (endoftransport > -1)
+                    {
+                        // Keep the bytes after the marker for the next message
+                        if (endoftransport + 6 < tmp.Length)
                         {
-                            if (endoftransport)
-                            {
-                                tmp = new byte[i - 6];
-                            }
-                            else
-                            {
-                                tmp = new byte[i];
-                            }
-                            for (int ii = 0; ii < tmp.Length; ii++)
-                            {
-                                tmp[ii] = bytes[ii];
-                            }
+                            this.pending = new byte[tmp.Length - endoftransport - 6];
+                            Array.Copy(tmp, endoftransport + 6, this.pending, 0, this.pending.Length);
                         }
-                        else
-                        {
-                            byte[] oldtmp = tmp;
-                            if (endoftransport)
-                            {
-                                tmp = new byte[oldtmp.Length + i - 6];
-                                oldtmp.CopyTo(tmp, 0);
-                                for (int ii = 0; ii < i - 6; ii++)
-                                {
-                                    tmp[oldtmp.Length + ii] = bytes[ii];
-                                }
-                            }
-                            else
-                            {
-                                tmp = new byte[oldtmp.Length + i];
-                                oldtmp.CopyTo(tmp, 0);
-                                for (int ii = 0; ii < i; ii++)
-                                {
-                                    tmp[oldtmp.Length + ii] = bytes[ii];
-                                }
-                            }
-                        }
-                    } while (!endoftransport && _i < 10240000);
+                        Array.Resize(ref tmp, endoftransport);
+                    }
 
                     PelsaVoStructures.PelsaVoTransport transport = ParseTransport(tmp);
                     if (this.Sending && transport.Response)
@@ -467,10 +449,10 @@ namespace PelsaVo.server
             try
             {
                 this.rectransport = transport;
-                Thread parserequest = new Thread(new ThreadStart(this.StartOperation));
+                Thread parserequest = new Thread(new ParameterizedThreadStart(this.StartOperation));
                 parserequest.CurrentCulture = new CultureInfo(BriviniaUiCulture.GetCutlure(), true);
                 parserequest.CurrentUICulture = new CultureInfo(BriviniaUiCulture.GetCutlure(), true);
-                parserequest.Start();
+                parserequest.Start(transport);
             }
             catch { }
         }
@@ -479,9 +461,9 @@ namespace PelsaVo.server
         /// <summary>
         /// Starts the thread for parsing of the server request
         /// </summary>
-        private void StartOperation()
+        private void StartOperation(object transport)
         {
-            PelsaVoStructures.PelsaVoServerCommand command = this.ParseCommand(this.rectransport.Data);
+            PelsaVoStructures.PelsaVoServerCommand command = this.ParseCommand(((PelsaVoStructures.PelsaVoTransport)transport).Data);
             this.rectransport = null;
             // Check whether we have any PelsaVoServerCommand in the request
             if (command != null && command.Command != null && command.Command.Length > 0)
@@ -728,7 +710,7 @@ namespace PelsaVo.server
                     if (response != null)
                     {
                         PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                        if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                        if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                         {
                             return false;
                         }
@@ -821,7 +803,7 @@ namespace PelsaVo.server
                     if (response != null)
                     {
                         PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                        if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                        if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                         {
                             return true;
                         }
@@ -933,7 +915,7 @@ namespace PelsaVo.server
                 if (response != null)
                 {
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                     {
                         return true;
                     }
@@ -964,7 +946,7 @@ namespace PelsaVo.server
                 if (response != null)
                 {
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                     {
                         return true;
                     }
@@ -1033,7 +1015,7 @@ namespace PelsaVo.server
                 if (response != null)
                 {
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                     {
                         return true;
                     }
@@ -1100,7 +1082,7 @@ namespace PelsaVo.server
                 if (response != null)
                 {
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                     {
                         return true;
                     }
@@ -1165,7 +1147,7 @@ namespace PelsaVo.server
                 if (response != null)
                 {
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                     {
                         return true;
                     }
@@ -1246,7 +1228,7 @@ namespace PelsaVo.server
                 if (response != null)
                 {
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                     {
                         return true;
                     }
@@ -1302,7 +1284,7 @@ namespace PelsaVo.server
                 if (response != null)
                 {
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                     {
                         return true;
                     }
@@ -1335,7 +1317,7 @@ namespace PelsaVo.server
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
                     if (response != null)
                     {
-                        if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                        if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                         {
                             return true;
                         }
@@ -1460,7 +1442,7 @@ namespace PelsaVo.server
                         if (response != null)
                         {
                             PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                            if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                            if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                             {
                                 return true;
                             }
@@ -1517,7 +1499,7 @@ namespace PelsaVo.server
                 {
                     byte[] response = this.SendData(reqdata);
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data) != "ERR")
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]) != "ERR")
                     {
                         PelsaVoStructures.PelsaVoServerCommand command = this.ParseRequest(response);
                         if (command.Command != null && command.Command != "" && command.Attributes != null && command.Attributes.Length > 0)
@@ -1629,7 +1611,7 @@ namespace PelsaVo.server
                 if (response != null)
                 {
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                     {
                         return true;
                     }
@@ -1654,7 +1636,7 @@ namespace PelsaVo.server
                 if (response != null)
                 {
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                     {
                         return true;
                     }
@@ -1751,7 +1733,7 @@ namespace PelsaVo.server
                 {
                     byte[] response = this.SendData(reqdata);
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).IndexOf("OK") > -1)
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).IndexOf("OK") > -1)
                     {
                         this.isloggedin = true;
                         if (this.hostid != null)
@@ -1827,7 +1809,7 @@ namespace PelsaVo.server
                 if (response != null)
                 {
                     PelsaVoStructures.PelsaVoTransport transport = this.ParseTransport(response);
-                    if (Encoding.UTF8.GetString(transport.Data).ToUpper() != "ERR")
+                    if (Encoding.UTF8.GetString(transport.Data ?? new byte[0]).ToUpper() != "ERR")
                     {
                         PelsaVoStructures.PelsaVoServerCommand netidcommand = this.ParseCommand(transport.Data);
                         if (netidcommand.Command != null && netidcommand.Command != "")
@@ -1860,10 +1842,6 @@ namespace PelsaVo.server
                                 this.Disconect();
                                 return false;
                             }
-                        }
-                        else
-                        {
-                            return true;
                         }
                     }
                 }
@@ -1977,8 +1955,8 @@ namespace PelsaVo.server
                 XmlSerializer serializer = new XmlSerializer(typeof(PelsaVoStructures.PelsaVoTransport));
                 PelsaVoStructures.PelsaVoTransport trans = (PelsaVoStructures.PelsaVoTransport)serializer.Deserialize(ms);
                 ms.Close();
-                // Decrypt envelope if is there, if not do nothing
-                if (trans.Data != null && trans.Data.Length > 0 && trans.Envelope.Data != null && trans.Envelope.Data.Length > 0)
+                // Decrypt envelope if is there; once the keys are exchanged, a transport without one is refused
+                if (trans.Data != null && trans.Data.Length > 0 && ((trans.Envelope.Data != null && trans.Envelope.Data.Length > 0) || (this._ServerPublicKey != null && this._ServerPublicKey != "")))
                 {
                     trans.Data = this.DecryptProtocol(trans);
                 }

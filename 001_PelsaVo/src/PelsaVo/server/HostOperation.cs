@@ -92,7 +92,15 @@ namespace PelsaVo.server
 			{
 				ep = new IPEndPoint(address, port);
 				tempSocket = new Socket(ep.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-				tempSocket.Connect(ep);
+				try
+				{
+					tempSocket.Connect(ep);
+				}
+				catch (SocketException)
+				{
+					tempSocket.Close();
+					continue;
+				}
 
 				if (tempSocket.Connected) 
 				{
@@ -123,6 +131,8 @@ namespace PelsaVo.server
 						do
 						{
 							loaded = _worksocket.Receive(loadeddata, loadeddata.Length, SocketFlags.None);
+							if (loaded == 0)
+								return null;
 							_tempStr = "";
 							_tempStr = Encoding.UTF8.GetString(loadeddata, 0, loaded);
 							if (_tempStr.IndexOf("</Ping>") > -1)
@@ -132,35 +142,18 @@ namespace PelsaVo.server
 								Int32 _temploaded = Encoding.UTF8.GetBytes(_tempStr, 0, _tempStr.Length, loadeddata, 0);
 								loaded = _temploaded;
 							}
-							if (_tempStr.IndexOf("</EOT>") > -1)
-								EndOfData = true;
 							totalloaded += loaded;
-							if (serverdata == null)
+							Byte[] temporary = serverdata ?? new Byte[0];
+							serverdata = new Byte[temporary.Length + loaded];
+							temporary.CopyTo(serverdata, 0);
+							Array.Copy(loadeddata, 0, serverdata, temporary.Length, loaded);
+							// the end marker can be split between two receives
+							Int32 from = Math.Max(0, temporary.Length - 5);
+							Int32 eot = Encoding.ASCII.GetString(serverdata, from, serverdata.Length - from).IndexOf("</EOT>");
+							if (eot > -1)
 							{
-								if (EndOfData)
-									serverdata = new Byte[loaded-6];
-								else
-									serverdata = new Byte[loaded];
-								for (Int32 x = 0; x < serverdata.Length; ++x)
-									serverdata[x] = loadeddata[x];
-							}
-							else
-							{
-								Byte[] temporary = serverdata;
-								if (EndOfData)
-								{
-									serverdata = new Byte[temporary.Length + loaded - 6];
-									temporary.CopyTo(serverdata, 0);
-									for (Int32 x = 0; x < loaded-6; ++x)
-										serverdata[temporary.Length + x] = loadeddata[x];
-								}
-								else
-								{
-									serverdata = new Byte[temporary.Length + loaded];
-									temporary.CopyTo(serverdata, 0);
-									for (Int32 x = 0; x < loaded; ++x)
-										serverdata[temporary.Length + x] = loadeddata[x];
-								}
+								EndOfData = true;
+								Array.Resize(ref serverdata, from + eot);
 							}
 
 						} while (!EndOfData && totalloaded < 10240000);
@@ -184,7 +177,7 @@ namespace PelsaVo.server
 				TextWriter restxs = new StreamWriter(resms);
 				resser.Serialize(restxs, comm);
 				restxs.Close();
-				return resms.GetBuffer();
+				return resms.ToArray();
 			}
 			catch (Exception e)
 			{
@@ -257,13 +250,13 @@ namespace PelsaVo.server
 			resser.Serialize(restxs, resp);
 			restxs.Close();
 			PelsaVoTransport rest = new PelsaVoTransport();
-			rest.Data = resms.GetBuffer();
+			rest.Data = resms.ToArray();
 			XmlSerializer transser = new XmlSerializer(typeof(PelsaVoTransport));
 			MemoryStream transms = new MemoryStream();
 			TextWriter transtxs = new StreamWriter(transms);
 			transser.Serialize(transtxs, rest);
 			transtxs.Close();
-			Byte[] transdata = transms.GetBuffer();
+			Byte[] transdata = transms.ToArray();
 			if (transdata != null) 
 			{
 				Byte[] Answer = SendData(transdata);
@@ -307,7 +300,7 @@ namespace PelsaVo.server
 							return false;
 						}
 						else
-							return true;
+							return false;
 					}
 				}
 			}
@@ -459,7 +452,7 @@ namespace PelsaVo.server
 				TextWriter transtxs = new StreamWriter(transms);
 				transser.Serialize(transtxs, trans);
 				transtxs.Close();
-				return transms.GetBuffer();
+				return transms.ToArray();
 			}
 			return null;
 		}
@@ -474,6 +467,9 @@ namespace PelsaVo.server
 
 		public Boolean Login(String username, String password)
 		{
+			// the password goes to the server only encrypted with its key
+			if (_ServerPublicKey == null || _ServerPublicKey == "")
+				return false;
 			PelsaVoServerCommand tempRequest = new PelsaVoServerCommand();
 			tempRequest.Command = "Login";
 
