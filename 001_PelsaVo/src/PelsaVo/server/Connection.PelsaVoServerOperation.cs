@@ -33,8 +33,6 @@ namespace PelsaVo.server
         // parrent object for querrying and manipulating identity - when loged in
         public PelsaVo.identity.Identity hostid = null;
 
-        // Server request data
-        private PelsaVoStructures.PelsaVoTransport rectransport = null;
         // Bytes received after the end of the last message: the start of the next one
         private byte[] pending = null;
 
@@ -448,7 +446,6 @@ namespace PelsaVo.server
         {
             try
             {
-                this.rectransport = transport;
                 Thread parserequest = new Thread(new ParameterizedThreadStart(this.StartOperation));
                 parserequest.CurrentCulture = new CultureInfo(BriviniaUiCulture.GetCutlure(), true);
                 parserequest.CurrentUICulture = new CultureInfo(BriviniaUiCulture.GetCutlure(), true);
@@ -464,7 +461,6 @@ namespace PelsaVo.server
         private void StartOperation(object transport)
         {
             PelsaVoStructures.PelsaVoServerCommand command = this.ParseCommand(((PelsaVoStructures.PelsaVoTransport)transport).Data);
-            this.rectransport = null;
             // Check whether we have any PelsaVoServerCommand in the request
             if (command != null && command.Command != null && command.Command.Length > 0)
             {
