@@ -326,8 +326,8 @@ namespace PelsaVo
 					if(selected.Count>0)
 					{
 						PelsaVo.identity.Identity id=(PelsaVo.identity.Identity)idview.SelectedNode.Tag;
-						PelsaVoStructures.PelsaVoOtherDataStrings lhost=(PelsaVoStructures.PelsaVoOtherDataStrings)otdatlistview.Items[selected[0]].Tag;
-						id.RemoveOtherDataString(lhost);
+						PelsaVoStructures.PelsaVoOtherDataStrings entry=(PelsaVoStructures.PelsaVoOtherDataStrings)otdatlistview.Items[selected[0]].Tag;
+						id.RemoveOtherDataString(entry);
 						id.SaveIdentity();
 						FillOutOtherDataList(id);
 					}
@@ -348,8 +348,8 @@ namespace PelsaVo
 					if(selected.Count>0)
 					{
 						PelsaVo.identity.Identity id=(PelsaVo.identity.Identity)idview.SelectedNode.Tag;
-						PelsaVoStructures.PelsaVoOtherDataFileList lhost=(PelsaVoStructures.PelsaVoOtherDataFileList)otdatlistview.Items[selected[0]].Tag;
-						id.RemoveOtherDataFile(lhost);
+						PelsaVoStructures.PelsaVoOtherDataFileList entry=(PelsaVoStructures.PelsaVoOtherDataFileList)otdatlistview.Items[selected[0]].Tag;
+						id.RemoveOtherDataFile(entry);
 						id.SaveIdentity();
 						FillOutOtherDataList(id);
 					}
@@ -370,10 +370,10 @@ namespace PelsaVo
 					if(selected.Count>0)
 					{
 						PelsaVo.identity.Identity id=(PelsaVo.identity.Identity)idview.SelectedNode.Tag;
-						PelsaVoStructures.PelsaVoOtherDataFileList lhost=(PelsaVoStructures.PelsaVoOtherDataFileList)otdatlistview.Items[selected[0]].Tag;
+						PelsaVoStructures.PelsaVoOtherDataFileList entry=(PelsaVoStructures.PelsaVoOtherDataFileList)otdatlistview.Items[selected[0]].Tag;
 						if(folderBrowserDialog1.ShowDialog(this)==DialogResult.OK)
 						{
-							id.SaveFileToDisc(lhost,folderBrowserDialog1.SelectedPath);
+							id.SaveFileToDisc(entry,folderBrowserDialog1.SelectedPath);
 						}
 					}
 				}

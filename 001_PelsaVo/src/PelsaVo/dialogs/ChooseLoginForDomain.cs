@@ -29,7 +29,7 @@ namespace PelsaVo
         {
             loginlist.Items.Clear();
             PelsaVo.identity.Identity id = _idmanagement.GetIDByName(identitieslist.Text);
-            List<PelsaVoLoginDataNamePair> names = id == null ? null : id.GetLoginDataNames1();
+            List<PelsaVoLoginDataNamePair> names = id == null ? null : id.GetLoginDataNames();
             if (names == null) return;
             foreach (PelsaVoLoginDataNamePair pair in names) loginlist.Items.Add(pair.Name);
             loginlist.SelectedIndex = 0;

@@ -359,7 +359,7 @@ namespace PelsaVo.identity
             return true;
         }
 
-        public List<PelsaVoLoginDataNamePair> GetLoginDataNames1()
+        public List<PelsaVoLoginDataNamePair> GetLoginDataNames()
         {
             List<PelsaVoLoginDataNamePair> names = new List<PelsaVoLoginDataNamePair>();
             foreach (PelsaVoLoginData ld in _LoginData)

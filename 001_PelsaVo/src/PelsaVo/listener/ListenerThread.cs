@@ -96,11 +96,11 @@ namespace PelsaVo.listener
                    for (int i = 0; i < rec; i++) data[olddata.Length + i] = buffer[i];
                    // the marker may be split between two reads: look for it from the end of the data before
                    int from = Math.Max(0, olddata.Length - 5);
-                   string iceu = Encoding.ASCII.GetString(data, from, data.Length - from);
-                   if (iceu.IndexOf("</EOT>") > -1)
+                   string text = Encoding.ASCII.GetString(data, from, data.Length - from);
+                   if (text.IndexOf("</EOT>") > -1)
                    {
                        finished = true;
-                       Array.Resize(ref data, from + iceu.IndexOf("</EOT>"));
+                       Array.Resize(ref data, from + text.IndexOf("</EOT>"));
                    }
                    size = size + rec;
                } while (!finished && size < 10240000); //posible fix to security issue letting endless data be applied to the client memory
@@ -174,18 +174,18 @@ namespace PelsaVo.listener
             }
             if (command.Command.ToLower() == "register")
             {
-                PelsaVoStructures.ReturnValues iceMAC =  this.Register(command);
-                if (iceMAC != null)
+                PelsaVoStructures.ReturnValues registervalues =  this.Register(command);
+                if (registervalues != null)
                 {
                     PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
                     comm.Command = "Register";
-                    comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[iceMAC.Attributes.Length];
-                    for (int i = 0; i < iceMAC.Attributes.Length; i++)
+                    comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[registervalues.Attributes.Length];
+                    for (int i = 0; i < registervalues.Attributes.Length; i++)
                     {
-                        PelsaVoStructures.PelsaVoServerAttribute tAl;
-                        tAl.RequestedField = iceMAC.Attributes[i].Name;
-                        tAl.ReturnField = iceMAC.Attributes[i].Value;
-                        comm.Attributes[i] = tAl;
+                        PelsaVoStructures.PelsaVoServerAttribute attr;
+                        attr.RequestedField = registervalues.Attributes[i].Name;
+                        attr.ReturnField = registervalues.Attributes[i].Value;
+                        comm.Attributes[i] = attr;
                     }
                     byte[] rest = this.PreparePelsaVoServerCommand(comm);
                     if (rest != null)
@@ -325,12 +325,12 @@ namespace PelsaVo.listener
                         lurl.AdditionalData = new PelsaVoStructures.PelsaVoAdditionalData[attributes.Count];
                         for (int i = 0; i < attributes.Count; i++)
                         {
-                            PelsaVoStructures.PelsaVoAdditionalData hddk = new PelsaVoStructures.PelsaVoAdditionalData();
+                            PelsaVoStructures.PelsaVoAdditionalData additionaldata = new PelsaVoStructures.PelsaVoAdditionalData();
                             PelsaVoStructures.PelsaVoServerAttribute attr = (PelsaVoStructures.PelsaVoServerAttribute)attributes[i];
-                            hddk.Name = attr.RequestedField;
-                            hddk.Data = attr.ReturnField;
-                            hddk.Type = "string";
-                            lurl.AdditionalData[i] = hddk;
+                            additionaldata.Name = attr.RequestedField;
+                            additionaldata.Data = attr.ReturnField;
+                            additionaldata.Type = "string";
+                            lurl.AdditionalData[i] = additionaldata;
                         }
                         if(isnew)
                         {
@@ -350,8 +350,8 @@ namespace PelsaVo.listener
                                 ld.LoginUrls[ld.LoginUrls.Length - 1] = lurl;
                             }
                         }
-                        PelsaVo.identity.Identity mita = this._idmanagement.GetIdentityByLoginData(ld);
-                        if (mita != null)
+                        PelsaVo.identity.Identity identity = this._idmanagement.GetIdentityByLoginData(ld);
+                        if (identity != null)
                         {
                             if (ld.PermisionEntries != null && ld.PermisionEntries.Length > 0)
                             {
@@ -360,7 +360,7 @@ namespace PelsaVo.listener
                                 {
                                     nums.Add(ld.PermisionEntries[i].PelsaVoNumber);
                                 }
-                                if (nums.Count > 0) mita.UpdatePermisionPointer(ld, nums);
+                                if (nums.Count > 0) identity.UpdatePermisionPointer(ld, nums);
                             }
                         }
                         _idmanagement.SaveAllIdentities();
@@ -384,7 +384,7 @@ namespace PelsaVo.listener
                         PelsaVo.identity.Identity idt = this._idmanagement.GetIDByName(idnames[0]);
                         if (idt != null)
                         {
-                            List<PelsaVoStructures.PelsaVoLoginDataNamePair> Ldn = idt.GetLoginDataNames1();
+                            List<PelsaVoStructures.PelsaVoLoginDataNamePair> Ldn = idt.GetLoginDataNames();
                             if (Ldn != null)
                             {
                                 domain.loginlist.Items.Clear();
@@ -400,7 +400,7 @@ namespace PelsaVo.listener
                                 PelsaVo.identity.Identity idtogeted = this._idmanagement.GetIDByName(domain.identitieslist.Text);
                                 if (idtogeted != null)
                                 {
-                                    PelsaVoStructures.PelsaVoLoginData ld = idtogeted.GetLoginDataNames1()[domain.loginlist.SelectedIndex].data;
+                                    PelsaVoStructures.PelsaVoLoginData ld = idtogeted.GetLoginDataNames()[domain.loginlist.SelectedIndex].data;
                                     if (ld != null)
                                     {
                                         if (!ld.CheckDomainExist(servicename))
@@ -428,12 +428,12 @@ namespace PelsaVo.listener
                                             lurl.AdditionalData = new PelsaVoStructures.PelsaVoAdditionalData[attributes.Count];
                                             for (int i = 0; i < attributes.Count; i++)
                                             {
-                                                PelsaVoStructures.PelsaVoAdditionalData hddk = new PelsaVoStructures.PelsaVoAdditionalData();
+                                                PelsaVoStructures.PelsaVoAdditionalData additionaldata = new PelsaVoStructures.PelsaVoAdditionalData();
                                                 PelsaVoStructures.PelsaVoServerAttribute attr = (PelsaVoStructures.PelsaVoServerAttribute)attributes[i];
-                                                hddk.Name = attr.RequestedField;
-                                                hddk.Data = attr.ReturnField;
-                                                hddk.Type = "string";
-                                                lurl.AdditionalData[i] = hddk;
+                                                additionaldata.Name = attr.RequestedField;
+                                                additionaldata.Data = attr.ReturnField;
+                                                additionaldata.Type = "string";
+                                                lurl.AdditionalData[i] = additionaldata;
                                             }
                                             if (ld.LoginUrls == null)
                                             {
@@ -662,35 +662,35 @@ namespace PelsaVo.listener
             }
             else
             {
-                string iceServiceName = null;
-                string iceServiceType = null;
+                string servicename = null;
+                string serviceuid = null;
                 for (int i = 0; i < comm.Attributes.Length; i++)
                 {
                     switch (comm.Attributes[i].RequestedField.ToLower())
                     {
                         case "servicename":
-                             iceServiceName = Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
+                             servicename = Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
                             break;
                         case "serviceuid":
-                            iceServiceType = Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
+                            serviceuid = Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
                             break;
                     }
                 }
-                if (iceServiceName != null && iceServiceType != null)
+                if (servicename != null && serviceuid != null)
                 {
-                    ArrayList tar = this._idmanagement.GetLoginDataByServiceType(iceServiceName, iceServiceType);
-                    if (tar != null && tar.Count > 0)
+                    ArrayList list = this._idmanagement.GetLoginDataByServiceType(servicename, serviceuid);
+                    if (list != null && list.Count > 0)
                     {
                         SavingDataRequest request = new SavingDataRequest();
                         request.BringToFront();
                         request.host = this._idmanagement;
                         if (request.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                         {
-                            if (tar.Count == 1)
+                            if (list.Count == 1)
                             {
-                                ld = (PelsaVoStructures.PelsaVoLoginData)tar[0];
+                                ld = (PelsaVoStructures.PelsaVoLoginData)list[0];
                                 proceed = true;
-                                tar = null;
+                                list = null;
                             }
                         }
                     }
@@ -747,8 +747,8 @@ namespace PelsaVo.listener
                     }
                     else saveresponse = saveresponse + comm.Attributes[i].RequestedField + ":err\r\n";
                 }
-                PelsaVo.identity.Identity mita = this._idmanagement.GetIdentityByLoginData(ld);
-                if (mita != null)
+                PelsaVo.identity.Identity identity = this._idmanagement.GetIdentityByLoginData(ld);
+                if (identity != null)
                 {
                     if (ld.PermisionEntries != null && ld.PermisionEntries.Length > 0)
                     {
@@ -757,7 +757,7 @@ namespace PelsaVo.listener
                         {
                             nums.Add(ld.PermisionEntries[i].PelsaVoNumber);
                         }
-                        if (nums.Count > 0) mita.UpdatePermisionPointer(ld, nums);
+                        if (nums.Count > 0) identity.UpdatePermisionPointer(ld, nums);
                     }
                 }
                 _idmanagement.SaveAllIdentities();
@@ -772,13 +772,13 @@ namespace PelsaVo.listener
                 ArrayList attr = new ArrayList();
                 for (int i = 0; i < comm.Attributes.Length; i++)
                 {
-                    PelsaVoStructures.PelsaVoServerAttribute aaer = new PelsaVoStructures.PelsaVoServerAttribute();
-                    PelsaVoStructures.PelsaVoAdditionalData gaert = GetProperlyAdditionalData(_loggedindata, comm.Attributes[i].RequestedField);
-                    if (gaert.Name != null)
+                    PelsaVoStructures.PelsaVoServerAttribute returnattr = new PelsaVoStructures.PelsaVoServerAttribute();
+                    PelsaVoStructures.PelsaVoAdditionalData additionaldata = GetProperlyAdditionalData(_loggedindata, comm.Attributes[i].RequestedField);
+                    if (additionaldata.Name != null)
                     {
-                        aaer.RequestedField = Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
-                        aaer.ReturnField = gaert.Data;
-                        attr.Add(aaer);
+                        returnattr.RequestedField = Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
+                        returnattr.ReturnField = additionaldata.Data;
+                        attr.Add(returnattr);
                     }
                 }
                 if (attr.Count > 0)
@@ -824,9 +824,9 @@ namespace PelsaVo.listener
 
         public bool CheckCommandExist(string commandname)
         {
-            foreach (string mitatda in this.commandsList)
+            foreach (string name in this.commandsList)
             {
-                if (mitatda == commandname) return true;
+                if (name == commandname) return true;
             }
             return false;
         }
@@ -987,25 +987,25 @@ namespace PelsaVo.listener
                     //read loginlist and ask for login
                     if (logincommand == null)
                     {
-                        PelsaVoStructures.ReturnValues dd = null;
+                        PelsaVoStructures.ReturnValues loginvalues = null;
                         switch (command)
                         {
                             case "login":
                                 if(this.FindCommandNum(this.ServiceRequest, "login") > -1)
-                                    dd = this.Login(this.ServiceRequest, this.FindCommandNum(this.ServiceRequest, "login"));
+                                    loginvalues = this.Login(this.ServiceRequest, this.FindCommandNum(this.ServiceRequest, "login"));
                                 break;
                         }
-                        if (dd != null)
+                        if (loginvalues != null)
                         {
                             PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
                             comm.Command = "Login";
-                            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[dd.Attributes.Length];
-                            for (int i = 0; i < dd.Attributes.Length; i++)
+                            comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[loginvalues.Attributes.Length];
+                            for (int i = 0; i < loginvalues.Attributes.Length; i++)
                             {
-                                PelsaVoStructures.PelsaVoServerAttribute tAl;
-                                tAl.RequestedField = dd.Attributes[i].Name;
-                                tAl.ReturnField = dd.Attributes[i].Value;
-                                comm.Attributes[i] = tAl;
+                                PelsaVoStructures.PelsaVoServerAttribute attr;
+                                attr.RequestedField = loginvalues.Attributes[i].Name;
+                                attr.ReturnField = loginvalues.Attributes[i].Value;
+                                comm.Attributes[i] = attr;
                             }
                             byte[] rest = this.PreparePelsaVoServerCommand(comm);
                             if (rest != null)
@@ -1022,13 +1022,13 @@ namespace PelsaVo.listener
                         if (tData != null && tData.Length > 0)
                         {
                             RememberLoggedInData(this.ServiceRequest.ServiceName, tData);
-                            PelsaVoStructures.PelsaVoServerCommand tlc = new PelsaVoStructures.PelsaVoServerCommand();
-                            tlc.Command = "getloginfromurl";
-                            tlc.Attributes = tData;
+                            PelsaVoStructures.PelsaVoServerCommand loginfromurl = new PelsaVoStructures.PelsaVoServerCommand();
+                            loginfromurl.Command = "getloginfromurl";
+                            loginfromurl.Attributes = tData;
                             string tr = this.ServiceRequest.ServiceName;
                             this.ServiceRequest = new PelsaVoStructures.PelsaVoServiceRequest();
                             this.ServiceRequest.ServiceName = tr;
-                            this.logincommand = tlc;
+                            this.logincommand = loginfromurl;
                             byte[] rest = this.PreparePelsaVoServerCommand(this.logincommand);
                             if (rest != null)
                             {
@@ -1046,13 +1046,13 @@ namespace PelsaVo.listener
                         if (tData != null && tData.Length > 0)
                         {
                             RememberLoggedInData(this.ServiceRequest.ServiceName, tData);
-                            PelsaVoStructures.PelsaVoServerCommand tlc = new PelsaVoStructures.PelsaVoServerCommand();
-                            tlc.Command = "getloginfromurl";
-                            tlc.Attributes = tData;
+                            PelsaVoStructures.PelsaVoServerCommand loginfromurl = new PelsaVoStructures.PelsaVoServerCommand();
+                            loginfromurl.Command = "getloginfromurl";
+                            loginfromurl.Attributes = tData;
                             string tr = this.ServiceRequest.ServiceName;
                             this.ServiceRequest = new PelsaVoStructures.PelsaVoServiceRequest();
                             this.ServiceRequest.ServiceName = tr;
-                            this.logincommand = tlc;
+                            this.logincommand = loginfromurl;
                             byte[] rest = this.PreparePelsaVoServerCommand(this.logincommand);
                             if (rest != null)
                             {
@@ -1143,21 +1143,21 @@ namespace PelsaVo.listener
               {
                 PelsaVoStructures.PelsaVoServerCommand comm = new PelsaVoStructures.PelsaVoServerCommand();
                 comm.Command = "ServerPublicKey";
-                PelsaVoStructures.PelsaVoServerAttribute nas;
-                nas.RequestedField = "Key";
-                nas.ReturnField = Encoding.UTF8.GetBytes(this._PublicKey);
-                PelsaVoStructures.PelsaVoServerAttribute nad;
-                nad.RequestedField = "AsymetricCryptMethod";
+                PelsaVoStructures.PelsaVoServerAttribute key;
+                key.RequestedField = "Key";
+                key.ReturnField = Encoding.UTF8.GetBytes(this._PublicKey);
+                PelsaVoStructures.PelsaVoServerAttribute asymalg;
+                asymalg.RequestedField = "AsymetricCryptMethod";
                 int iceMac = 1;
-                nad.ReturnField = Encoding.UTF8.GetBytes(iceMac.ToString());
-                PelsaVoStructures.PelsaVoServerAttribute naf;
-                naf.RequestedField = "SymetricCryptMethod";
+                asymalg.ReturnField = Encoding.UTF8.GetBytes(iceMac.ToString());
+                PelsaVoStructures.PelsaVoServerAttribute symalg;
+                symalg.RequestedField = "SymetricCryptMethod";
                 iceMac = 0;
-                naf.ReturnField = Encoding.UTF8.GetBytes(iceMac.ToString());
+                symalg.ReturnField = Encoding.UTF8.GetBytes(iceMac.ToString());
                 comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[3];
-                comm.Attributes[0] = nas;
-                comm.Attributes[1] = nad;
-                comm.Attributes[2] = naf;
+                comm.Attributes[0] = key;
+                comm.Attributes[1] = asymalg;
+                comm.Attributes[2] = symalg;
                 XmlSerializer serializer = new XmlSerializer(typeof(PelsaVoStructures.PelsaVoServerCommand));
                 MemoryStream mstream = new MemoryStream();
                 TextWriter writer = new StreamWriter(mstream);
