@@ -601,8 +601,7 @@ namespace PelsaVo
 	{
 		try
 		{
-			PelsaVo.identity.Identity id = (PelsaVo.identity.Identity)idview.SelectedNode.Tag;
-			return id;
+			return (PelsaVo.identity.Identity)idview.SelectedNode.Tag;
 		}
 		catch{}
 		return null;

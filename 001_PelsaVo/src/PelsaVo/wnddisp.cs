@@ -73,10 +73,6 @@ public class wnddisp : Button
         // Only the message WM_USER + 1000, that is 0x0400 + 1000 = 2024, is singled out.
         if (m.Msg == WM_USER + 1000)
         { // WM_USER+1000
-            int i = 10;
-            i = i + 10;
-            String s;
-            s = Text;
         }
 
         base.OnNotifyMessage (m);

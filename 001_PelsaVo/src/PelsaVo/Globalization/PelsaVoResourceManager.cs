@@ -21,8 +21,7 @@ namespace PelsaVo.Globalization
             try
             {
                 ResourceManager rm = new ResourceManager("PelsaVo.NetIDstrings", Assembly.GetExecutingAssembly());
-                string _getstring = rm.GetString(name, CultureInfo.CurrentUICulture);
-                return _getstring;
+                return rm.GetString(name, CultureInfo.CurrentUICulture);
             }
             catch
             {

@@ -812,8 +812,7 @@ namespace PelsaVo.listener
                 {
                     if (ldata.AdditionalData[i].Name == attrname)
                     {
-                        PelsaVoStructures.PelsaVoAdditionalData dev = ldata.AdditionalData[i];
-                        return dev;
+                        return ldata.AdditionalData[i];
                     }
                 }
             }
@@ -1148,12 +1147,10 @@ namespace PelsaVo.listener
                 key.ReturnField = Encoding.UTF8.GetBytes(this._PublicKey);
                 PelsaVoStructures.PelsaVoServerAttribute asymalg;
                 asymalg.RequestedField = "AsymetricCryptMethod";
-                int iceMac = 1;
-                asymalg.ReturnField = Encoding.UTF8.GetBytes(iceMac.ToString());
+                asymalg.ReturnField = Encoding.UTF8.GetBytes(((int)PelsaVoStructures.AsymCryptMethod.RSA2048).ToString());
                 PelsaVoStructures.PelsaVoServerAttribute symalg;
                 symalg.RequestedField = "SymetricCryptMethod";
-                iceMac = 0;
-                symalg.ReturnField = Encoding.UTF8.GetBytes(iceMac.ToString());
+                symalg.ReturnField = Encoding.UTF8.GetBytes(((int)PelsaVoStructures.CryptMethod.AES256).ToString());
                 comm.Attributes = new PelsaVoStructures.PelsaVoServerAttribute[3];
                 comm.Attributes[0] = key;
                 comm.Attributes[1] = asymalg;

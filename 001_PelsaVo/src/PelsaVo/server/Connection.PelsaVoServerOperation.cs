@@ -386,8 +386,7 @@ namespace PelsaVo.server
                         if (dummystr.IndexOf("</Ping>") > -1)
                         {
                             for (; dummystr.IndexOf("</Ping>") > -1; dummystr = dummystr.Remove(dummystr.IndexOf("</Ping>"), 7)) ;
-                            Int32 iii = Encoding.UTF8.GetBytes(dummystr, 0, dummystr.Length, bytes, 0);
-                            i = iii;
+                            i = Encoding.UTF8.GetBytes(dummystr, 0, dummystr.Length, bytes, 0);
                         }
                         _i += i;
                         byte[] oldtmp = tmp;
@@ -869,8 +868,7 @@ namespace PelsaVo.server
                     {
                         try
                         {
-                            DateTime timestamp = DateTime.Parse(System.Text.Encoding.UTF8.GetString(command.Attributes[0].ReturnField));
-                            return timestamp;
+                            return DateTime.Parse(System.Text.Encoding.UTF8.GetString(command.Attributes[0].ReturnField));
                         }
                         catch
                         {
@@ -1509,7 +1507,7 @@ namespace PelsaVo.server
                                 switch (command.Attributes[i].RequestedField)
                                 {
                                     case "PelsaVoNumber":
-                                        returnnetidnumber = (string)Encoding.UTF8.GetString(command.Attributes[i].ReturnField);
+                                        returnnetidnumber = Encoding.UTF8.GetString(command.Attributes[i].ReturnField);
                                         break;
                                     case "Password":
                                         returnpassword = command.Attributes[i].ReturnField;
@@ -1556,8 +1554,7 @@ namespace PelsaVo.server
                         try
                         {
                             MemoryStream mem = new MemoryStream(command.Attributes[0].ReturnField);
-                            Bitmap bmp = new Bitmap(mem, false);
-                            return bmp;
+                            return new Bitmap(mem, false);
                         }
                         catch 
                         {

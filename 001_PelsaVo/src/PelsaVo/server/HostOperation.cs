@@ -139,8 +139,7 @@ namespace PelsaVo.server
 							{
 								while(_tempStr.IndexOf("</Ping>") > -1)
 								    _tempStr = _tempStr.Remove(_tempStr.IndexOf("</Ping>"), 7);
-								Int32 _temploaded = Encoding.UTF8.GetBytes(_tempStr, 0, _tempStr.Length, loadeddata, 0);
-								loaded = _temploaded;
+								loaded = Encoding.UTF8.GetBytes(_tempStr, 0, _tempStr.Length, loadeddata, 0);
 							}
 							totalloaded += loaded;
 							Byte[] temporary = serverdata ?? new Byte[0];
@@ -234,12 +233,10 @@ namespace PelsaVo.server
 			part.ReturnField = Encoding.UTF8.GetBytes(_PublicKey);
 			PelsaVoServerAttribute asymalg;
 			asymalg.RequestedField = "AsymetricCryptMethod";
-			Int32 x = 1;
-			asymalg.ReturnField = Encoding.UTF8.GetBytes(x.ToString());
+			asymalg.ReturnField = Encoding.UTF8.GetBytes(((int)AsymCryptMethod.RSA2048).ToString());
 			PelsaVoServerAttribute symalg;
 			symalg.RequestedField = "SymetricCryptMethod";
-			x = 0;
-			symalg.ReturnField = Encoding.UTF8.GetBytes(x.ToString());
+			symalg.ReturnField = Encoding.UTF8.GetBytes(((int)CryptMethod.AES256).ToString());
 			resp.Attributes = new PelsaVoServerAttribute[3];
 			resp.Attributes[0] = part;
 			resp.Attributes[1] = asymalg;
