@@ -11,13 +11,11 @@ namespace netidconnectionbridge
         }
         public static Byte[] EncryptRSA(byte [] toencrypt,String key)
         {
-            Byte[] cipher=null;
             RSACryptoServiceProvider rsa=new RSACryptoServiceProvider();
             rsa.FromXmlString(key);
             try
             {
-                cipher=rsa.Encrypt(toencrypt,false);
-                return cipher;
+                return rsa.Encrypt(toencrypt,false);
             }
             catch (Exception e)
             {
@@ -26,13 +24,11 @@ namespace netidconnectionbridge
             }
         public static Byte[] DecryptRSA(byte [] todecrypt,String key)
         {
-            Byte[] cipher=null;
             RSACryptoServiceProvider rsa=new RSACryptoServiceProvider();
             rsa.FromXmlString(key);
             try
             {
-                cipher=rsa.Decrypt(todecrypt,false);
-                return cipher;
+                return rsa.Decrypt(todecrypt,false);
             }
             catch (Exception e)
             {
@@ -42,7 +38,6 @@ namespace netidconnectionbridge
 
         public static byte[] EncryptRijandel(byte[] key, byte[] toencrypt, int keylength)
         {
-            Byte[] cipher = null;
             Byte[] Rijkey = null;
             Byte[] Rijiv = null;
             //set rijandels key and iv, iv is last half of the given key
@@ -66,12 +61,10 @@ namespace netidconnectionbridge
             CryptoStream csEncrypt = new CryptoStream( msEncrypt,encryptor,CryptoStreamMode.Write);
             csEncrypt.Write(toencrypt, 0, toencrypt.Length);
             csEncrypt.FlushFinalBlock();
-            cipher = msEncrypt.ToArray();
-            return cipher;
+            return msEncrypt.ToArray();
         }
         public static byte[] DecryptRijandel(byte[] key, byte[] todecrypt, int keylength)
         {
-            Byte[] cipher = null;
             Byte[] Rijkey = null;
             Byte[] Rijiv = null;
             //set rijandels key and iv, iv is last half of the given key
@@ -90,13 +83,12 @@ namespace netidconnectionbridge
             aesAlg.KeySize = keylength;
             aesAlg.Key = Rijkey;
             aesAlg.IV = Rijiv;
-            ICryptoTransform encryptor = aesAlg.CreateDecryptor(Rijkey, Rijiv);
-            MemoryStream msEncrypt = new MemoryStream(todecrypt);
-            CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Read);
+            ICryptoTransform decryptor = aesAlg.CreateDecryptor(Rijkey, Rijiv);
+            MemoryStream msDecrypt = new MemoryStream(todecrypt);
+            CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read);
             MemoryStream msPlain = new MemoryStream();
-            csEncrypt.CopyTo(msPlain);
-            cipher = msPlain.ToArray();
-            return cipher;
+            csDecrypt.CopyTo(msPlain);
+            return msPlain.ToArray();
         }
         public static byte[] SignDataSHA512RSA(string key, byte[] data)
         {
