@@ -191,7 +191,7 @@ public class IdentityServer
         file.Password = account.Password;
         file.mail = Encoding.UTF8.GetBytes(account.Mail ?? "");
         file.Host = Host;
-        file.Sign = ServerCryptography.SignDataSHA512RSA(key, Signed(file));
+        file.Sign = ServerCryptography.SignDataSHA1RSA(key, Signed(file));
         MemoryStream ms = new MemoryStream();
         new XmlSerializer(typeof(PelsaVoAccessFile)).Serialize(ms, file);
         return ms.ToArray();
@@ -207,7 +207,7 @@ public class IdentityServer
             PelsaVoAccessFile file = (PelsaVoAccessFile)new XmlSerializer(typeof(PelsaVoAccessFile)).Deserialize(new MemoryStream(data));
             Account account = Load(number);
             if (account == null || Encoding.UTF8.GetString(file.PelsaVoNumber) != number) return null;
-            if (!ServerCryptography.VerifySignedDataSHA512RSA(key, Signed(file), file.Sign)) return null;
+            if (!ServerCryptography.VerifySignedDataSHA1RSA(key, Signed(file), file.Sign)) return null;
             return Convert.ToBase64String(file.Password) == Convert.ToBase64String(account.Password) ? account : null;
         }
         catch

@@ -95,7 +95,7 @@ public class Session
         byte[] data = transport.Data;
         if (transport.Envelope.Data != null && transport.Envelope.Data.Length > 0)
         {
-            if (clientkey == null || !ServerCryptography.VerifySignedDataSHA512RSA(clientkey, transport.Data, transport.Sign.Sign)) return new PelsaVoServerCommand();
+            if (clientkey == null || !ServerCryptography.VerifySignedDataSHA1RSA(clientkey, transport.Data, transport.Sign.Sign)) return new PelsaVoServerCommand();
             data = ServerCryptography.DecryptRijandel(ServerCryptography.DecryptRSA(transport.Envelope.Data, privatekey), transport.Data, 256);
         }
         string xml = Encoding.UTF8.GetString(data).Trim('\0');
@@ -123,7 +123,7 @@ public class Session
             transport.Data = ServerCryptography.EncryptRijandel(keyiv, data, 256);
             transport.Envelope.Data = ServerCryptography.EncryptRSA(keyiv, clientkey);
             transport.Sign.HashType = HashTypes.SHA512;
-            transport.Sign.Sign = ServerCryptography.SignDataSHA512RSA(privatekey, transport.Data);
+            transport.Sign.Sign = ServerCryptography.SignDataSHA1RSA(privatekey, transport.Data);
         }
         MemoryStream ms = new MemoryStream();
         new XmlSerializer(typeof(PelsaVoTransport)).Serialize(new StreamWriter(ms) { AutoFlush = true }, transport);

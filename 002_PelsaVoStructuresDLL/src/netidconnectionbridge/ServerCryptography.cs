@@ -90,7 +90,7 @@ namespace netidconnectionbridge
             csDecrypt.CopyTo(msPlain);
             return msPlain.ToArray();
         }
-        public static byte[] SignDataSHA512RSA(string key, byte[] data)
+        public static byte[] SignDataSHA1RSA(string key, byte[] data)
         {
             //calculate hash of data
             SHA1Managed sha1Hash = new SHA1Managed();
@@ -101,7 +101,7 @@ namespace netidconnectionbridge
             hashsign.FromXmlString(key);
             return hashsign.SignHash(hashvalue, CryptoConfig.MapNameToOID("SHA1"));
         }
-        public static bool VerifySignedDataSHA512RSA(string key, byte[] data, byte[] hash)
+        public static bool VerifySignedDataSHA1RSA(string key, byte[] data, byte[] hash)
         {
             //calculate hash of data
             SHA1Managed sha1Hash = new SHA1Managed();

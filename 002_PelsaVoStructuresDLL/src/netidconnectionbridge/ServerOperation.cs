@@ -491,7 +491,7 @@ namespace netidconnectionbridge
                 to.Data = ServerCryptography.EncryptRijandel(enckey, data, keylength);
                 to.Envelope.Data = ServerCryptography.EncryptRSA(enckey, _ServerPublicKey);
                 to.Sign.HashType = HashTypes.SHA512;
-                to.Sign.Sign = ServerCryptography.SignDataSHA512RSA(_PrivateKey, to.Data);
+                to.Sign.Sign = ServerCryptography.SignDataSHA1RSA(_PrivateKey, to.Data);
             }
             MemoryStream ms = new MemoryStream();
             TextWriter tw = new StreamWriter(ms);
@@ -512,7 +512,7 @@ namespace netidconnectionbridge
                 if (tr.Data == null || tr.Data.Length == 0) return new PelsaVoServerCommand();
                 if (tr.Envelope.Data == null || tr.Envelope.Data.Length == 0) return ParseCommand(tr.Data);
                 if (_ServerPublicKey == null || tr.Sign.Sign == null || tr.Sign.Sign.Length == 0) return new PelsaVoServerCommand();
-                if (!ServerCryptography.VerifySignedDataSHA512RSA(_ServerPublicKey, tr.Data, tr.Sign.Sign)) return new PelsaVoServerCommand();
+                if (!ServerCryptography.VerifySignedDataSHA1RSA(_ServerPublicKey, tr.Data, tr.Sign.Sign)) return new PelsaVoServerCommand();
                 byte[] key = ServerCryptography.DecryptRSA(tr.Envelope.Data, _PrivateKey);
                 if (key == null) return new PelsaVoServerCommand();
                 int keylength = _ServerSymetricCryptMethod == CryptMethod.AES128 ? 128 : 256;

@@ -306,7 +306,7 @@ namespace netidtoolbandie
 					{
 						return null;
 					}
-					if(ServerCryptography.VerifySignedDataSHA512RSA(_ServerPublicKey,req.Data,req.Sign.Sign)==false)
+					if(ServerCryptography.VerifySignedDataSHA1RSA(_ServerPublicKey,req.Data,req.Sign.Sign)==false)
 					{
 						return null;
 					}
@@ -441,7 +441,7 @@ namespace netidtoolbandie
 					{
 						to.Envelope.Data = ServerCryptography.EncryptRSA(enckey,_ServerPublicKey);
 						to.Sign.HashType = HashTypes.SHA512;
-						to.Sign.Sign = ServerCryptography.SignDataSHA512RSA(_PrivateKey,data_to_return);						
+						to.Sign.Sign = ServerCryptography.SignDataSHA1RSA(_PrivateKey,data_to_return);						
 					}
 				}
 				else

@@ -1208,7 +1208,7 @@ namespace PelsaVo.listener
 
                 if (req.Sign.Sign == null || req.Sign.Sign.Length == 0)
                     return null;
-                if (!PelsaVo.server.ServerCryptography.VerifySignedDataSHA512RSA(_ServerPublicKey, req.Data, req.Sign.Sign))
+                if (!PelsaVo.server.ServerCryptography.VerifySignedDataSHA1RSA(_ServerPublicKey, req.Data, req.Sign.Sign))
                     return null;
                 byte[] enckey = null;
                 byte[] data = null;
@@ -1315,7 +1315,7 @@ namespace PelsaVo.listener
             {
                 tr.Envelope.Data = PelsaVo.server.ServerCryptography.EncryptRSA(key, this._ServerPublicKey);
                 tr.Sign.HashType = PelsaVoStructures.HashTypes.SHA512;
-                tr.Sign.Sign = PelsaVo.server.ServerCryptography.SignDataSHA512RSA(this._PrivateKey, readydata);
+                tr.Sign.Sign = PelsaVo.server.ServerCryptography.SignDataSHA1RSA(this._PrivateKey, readydata);
             }
           }
           else readydata = data;

@@ -1874,7 +1874,7 @@ namespace PelsaVo.server
                     {
                         return null;
                     }
-                    if (!ServerCryptography.VerifySignedDataSHA512RSA(this._ServerPublicKey, req.Data, req.Sign.Sign))
+                    if (!ServerCryptography.VerifySignedDataSHA1RSA(this._ServerPublicKey, req.Data, req.Sign.Sign))
                     {
                         return null;
                     }
@@ -2018,7 +2018,7 @@ namespace PelsaVo.server
                         trans.Envelope.Data = ServerCryptography.EncryptRSA(keyiv, _ServerPublicKey);
                         // Sign data
                         trans.Sign.HashType = PelsaVoStructures.HashTypes.SHA512;
-                        trans.Sign.Sign = ServerCryptography.SignDataSHA512RSA(this._PrivateKey, encdata);
+                        trans.Sign.Sign = ServerCryptography.SignDataSHA1RSA(this._PrivateKey, encdata);
                     }
                 }
                 else

@@ -329,7 +329,7 @@ namespace PelsaVo.server
 				{
 					if (req.Sign.Sign == null || req.Sign.Sign.Length == 0)
 						return null;
-					if (!ServerCryptography.VerifySignedDataSHA512RSA(_ServerPublicKey, req.Data, req.Sign.Sign))
+					if (!ServerCryptography.VerifySignedDataSHA1RSA(_ServerPublicKey, req.Data, req.Sign.Sign))
 						return null;
 					Byte[] SymKey = null;
 					Byte[] DecryptedData = null;
@@ -438,7 +438,7 @@ namespace PelsaVo.server
 					{
 						trans.Envelope.Data = ServerCryptography.EncryptRSA(tempkey, _ServerPublicKey);
 						trans.Sign.HashType = HashTypes.SHA512;
-						trans.Sign.Sign = ServerCryptography.SignDataSHA512RSA(_PrivateKey, EncryptedData);
+						trans.Sign.Sign = ServerCryptography.SignDataSHA1RSA(_PrivateKey, EncryptedData);
 					}
 				}
 				else
