@@ -489,12 +489,10 @@ namespace netidtoolbandie
 				att1.ReturnField = Encoding.UTF8.GetBytes(this._PublicKey);
 				PelsaVoServerAttribute att2 = new PelsaVoServerAttribute();
 				att2.RequestedField = "AsymetricCryptMethod";
-				int met = 1;
-				att2.ReturnField = Encoding.UTF8.GetBytes(met.ToString());
+				att2.ReturnField = Encoding.UTF8.GetBytes(((int)AsymCryptMethod.RSA2048).ToString());
 				PelsaVoServerAttribute att3 = new PelsaVoServerAttribute();
 				att3.RequestedField = "SymetricCryptMethod";
-				met = 0;
-				att3.ReturnField = Encoding.UTF8.GetBytes(met.ToString());
+				att3.ReturnField = Encoding.UTF8.GetBytes(((int)CryptMethod.AES256).ToString());
 
 				comm.Attributes = new PelsaVoServerAttribute[3];
 				comm.Attributes[0] = att1;
@@ -577,8 +575,7 @@ namespace netidtoolbandie
 			byte[] serialized_comm = PreparePelsaVoServerCommand(command);
 			if(serialized_comm!=null)
 			{
-				byte[] result = PrepareTrasport(serialized_comm);
-				return result;
+				return PrepareTrasport(serialized_comm);
 			}
 			else
 				return null;
