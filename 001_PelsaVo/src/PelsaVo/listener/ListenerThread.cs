@@ -927,7 +927,7 @@ namespace PelsaVo.listener
 
         private PelsaVoStructures.ReturnValues Register(PelsaVoStructures.PelsaVoServerCommand comm)
         {
-            string servicetype = null;
+            string servicename = null;
             ArrayList arrattr = new ArrayList();
             if (comm.Attributes != null && comm.Attributes.Length > 0)
             {
@@ -936,7 +936,7 @@ namespace PelsaVo.listener
                     switch (comm.Attributes[i].RequestedField.ToLower())
                     {
                         case "servicename":
-                            servicetype = Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
+                            servicename = Encoding.UTF8.GetString(comm.Attributes[i].ReturnField);
                             break;
                         default:
                             PelsaVoStructures.PelsaVoAttribute attr = new PelsaVoStructures.PelsaVoAttribute();
@@ -947,7 +947,7 @@ namespace PelsaVo.listener
                     }
                 }
             }
-            if (servicetype != null && !_idmanagement.isLocked && arrattr.Count > 0)
+            if (servicename != null && !_idmanagement.isLocked && arrattr.Count > 0)
             {
 
                 PelsaVoStructures.PelsaVoAttribute[] collattr = new PelsaVoStructures.PelsaVoAttribute[arrattr.Count];
@@ -955,7 +955,7 @@ namespace PelsaVo.listener
                 {
                     collattr[i] = (PelsaVoStructures.PelsaVoAttribute)arrattr[i];
                 }
-                return _idmanagement.GetRegisterData(collattr, servicetype);
+                return _idmanagement.GetRegisterData(collattr, servicename);
             }
             return null;
         }
