@@ -183,6 +183,42 @@ namespace Brivinia.Tests
             }
         }
 
+        /// <summary>
+        /// Login data saved from a page shows in the shown identity's list, refreshed on the
+        /// window's own thread, with one identity and with several: the listener's thread
+        /// filling the list while the window painted it brought the window down.
+        /// </summary>
+        [Fact]
+        public void SavedLoginDataShowsInTheMainWindowFromItsOwnThread()
+        {
+            Form1 form = Program();
+            try
+            {
+                string logindata = PelsaVo.Globalization.PelsaVoResourceManager.GetString("_Text_LoginData");
+                System.Windows.Forms.ListView list = (System.Windows.Forms.ListView)Field(form, "logdatadatalistview");
+                int otherthread = 0;
+                list.Layout += delegate { if (list.InvokeRequired) otherthread++; };
+                Select(form, "Home", logindata);
+                Answer<SavingDataRequest>(d => d.button1.PerformClick());
+                Assert.True(Plugin(() => Once(true, b => b.SaveLoginDataFromSite("user", "carol", "pass", "pw3", "shop.example", "https://shop.example/login", true, false))));
+                Pump(() => list.Items.Count == 1);
+
+                Answer<AddIdentity>(d => { d.idname.Text = "Work"; d.button1.PerformClick(); });
+                Click(form, "toolStripButton1");
+                Select(form, "Home", logindata);
+                Answer<SavingDataRequest>(d => d.button1.PerformClick());
+                Answer<ChooseIdentity>(d => { d.idlist.SelectedItem = "Home"; d.button1.PerformClick(); });
+                Assert.True(Plugin(() => Once(true, b => b.SaveLoginDataFromSite("user", "dave", "pass", "pw4", "mail.example", "https://mail.example/", true, false))));
+                Pump(() => list.Items.Count == 2);
+                Assert.Equal(new[] { "shop.example", "mail.example" }, list.Items.Cast<System.Windows.Forms.ListViewItem>().Select(i => i.Text));
+                Assert.Equal(0, otherthread);
+            }
+            finally
+            {
+                Stop(form);
+            }
+        }
+
         [Fact]
         public void DomainWithoutLoginDataIsBoundToChosenLoginData()
         {

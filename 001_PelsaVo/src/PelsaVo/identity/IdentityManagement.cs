@@ -919,7 +919,7 @@ namespace PelsaVo.identity
                                             }
                                             id.AddLoginData(ldata);
                                             id.SaveIdentity();
-                                            host.FillOutIdData();
+                                            host.InvUpdateIDInterface();
                                             return true;
                                         }
                                     }
@@ -933,7 +933,7 @@ namespace PelsaVo.identity
                                 {
                                     id.AddLoginData(ldata);
                                     id.SaveIdentity();
-                                    host.FillOutIdData();
+                                    host.InvUpdateIDInterface();
                                     return true;
                                 }
                             }
